@@ -32,7 +32,7 @@ public class ImageTask
     /// <summary>本机输入首帧格式名。</summary>
     public string? SourceFormat { get; set; }
     /// <summary>任务创建时保存的输出偏好快照。</summary>
-    public OutputSettings Output { get; set; }
+    public OutputSettings? Output { get; set; }
     public TaskState State { get; set; }
     /// <summary>在线服务返回的任务查询 ID。</summary>
     public string? ServerId { get; set; }

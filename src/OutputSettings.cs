@@ -19,6 +19,9 @@ namespace Brivizo
     public static class OutputLimits
     {
         public const int WebPMaxDimension = 16383;
+        /// <summary>An image that is already at its final size.</summary>
+        public static bool ExceedsWebP(int width, int height) => ExceedsWebP(width, height, 1);
+
         /// <summary>
         /// The long multiply keeps a large width or height times scale from overflowing int before
         /// the comparison.

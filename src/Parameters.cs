@@ -1,10 +1,7 @@
 using System.IO;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using System.Windows;
 using ImageMagick;
-using Windows.Data.Pdf;
-using Windows.Graphics.Imaging;
 
 namespace Brivizo;
 

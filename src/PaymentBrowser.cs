@@ -3,7 +3,7 @@ using Microsoft.Web.WebView2.Wpf;
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
-using API;
+using static Brivizo.API;
 namespace Brivizo;
 /// <summary>承载交易平台页面与 brivizo 回跳，并为每个会话隔离 Cookie。</summary>
 public sealed class PaymentBrowser : IDisposable

@@ -19,7 +19,7 @@ public class Preferences
     [JsonIgnore] public int OfflineParallelismValue => Math.Clamp(OfflineParallelism, 1, 10);
     public FileCollisionPolicy CollisionPolicy { get; set; }
     public bool PreserveOriginalFilename { get; set; }
-    public OutputSettings LastOutput { get; set; }
+    public OutputSettings? LastOutput { get; set; }
     public bool Autosave { get; set; }
     public string? Output { get; set; }
     public bool US { get; set; }
