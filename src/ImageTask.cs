@@ -48,6 +48,8 @@ public class ImageTask
     public string? Error { get; set; }
     /// <summary>在线结果的字节数。</summary>
     public long? RemoteResultBytes { get; set; }
+    /// <summary>单张图自选的倍数；批量放大沿用所选配置时清空。</summary>
+    public int? ChildScale { get; set; }
     /// <summary>预计完成时间。</summary>
     public DateTimeOffset? EstimatedReadyAt { get; set; }
     /// <summary>

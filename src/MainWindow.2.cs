@@ -112,7 +112,7 @@ public partial class MainWindow : Window
         PrepareModal(520);
         var current = new PasswordBox(); var first = new PasswordBox(); var second = new PasswordBox();
         ModalBody.Children.Add(ModalHeading("修改密码"));
-        ModalBody.Children.Add(LoginField(current, "当前密码"));
+        ModalBody.Children.Add(LoginField(current, "当前密码", 0));
         ModalBody.Children.Add(LoginField(first, "新密码（至少 8 位）", 1));
         ModalBody.Children.Add(LoginField(second, "再次输入新密码", 2));
         var feedback = PasswordFeedback();
@@ -264,7 +264,7 @@ public partial class MainWindow : Window
         }
         Section("文件保存");
         var autosave = new ToggleButton { IsChecked = library.Preferences.Autosave, Style = (Style)Application.Current.FindResource("ToggleSwitch") };
-        autosave.Click += (_, _) => { library.Preferences = library.Preferences with { Autosave = autosave.IsChecked == true }; save(); };
+        autosave.Click += (_, _) => { library.Preferences.Autosave = autosave.IsChecked == true; Persist(); };
         var fileSettings = new StackPanel();
         fileSettings.Children.Add(SettingRow("完成后自动保存", autosave, "autosave"));
         if (library.Preferences.Autosave)
@@ -273,20 +273,17 @@ public partial class MainWindow : Window
             directory.Margin = new Thickness(19, 0, 19, 12);
             fileSettings.Children.Add(directory);
         }
-        // Index 1 maps to Overwrite. Every other index maps to Unique.
+        // Index 1 maps to Overwrite. Every other index maps to KeepBoth.
         var collision = Pick(["保留两个文件", "覆盖"],
             library.Preferences.CollisionPolicy == FileCollisionPolicy.Overwrite ? 1 : 0,
-            index => { library.Preferences = library.Preferences with { CollisionPolicy = index == 1 ? FileCollisionPolicy.Overwrite : FileCollisionPolicy.Unique }; save(); });
+            index => { library.Preferences.CollisionPolicy = index == 1 ? FileCollisionPolicy.Overwrite : FileCollisionPolicy.KeepBoth; Persist(); });
         collision.Width = 190;
         var filename = Pick(["添加 _2x 等后缀", "保持原文件名"],
             library.Preferences.PreserveOriginalFilename == false ? 0 : 1,
             index =>
             {
-                library.Preferences = library.Preferences with { PreserveOriginalFilename = index != 0 };
-                save();
-                // Names already computed for pending outputs are recomputed to follow the new
-                // rule.
-                RefreshOutputNames();
+                library.Preferences.PreserveOriginalFilename = index != 0;
+                Persist();
             });
         filename.Width = 190;
         filename.ToolTip = L.T("扩展名跟随输出格式；重名时按下方规则处理。");
@@ -303,11 +300,13 @@ public partial class MainWindow : Window
             var mode = Segments(["在线", "离线"], Local ? 1 : 0, index =>
             {
                 if (index == 0 && Local)
-                    SetOffline(false);
+                    library.Preferences.Mode = "online";
                 else if (index == 1 && !Local && OfflineBlockReason == null)
-                    SetOffline(true);
+                    library.Preferences.Mode = "offline";
                 else
                     return false;
+                Persist();
+                Render();
                 return true;
             });
             mode.Width = 190;
@@ -330,33 +329,39 @@ public partial class MainWindow : Window
                 var parallelism = Pick([.. Enumerable.Range(1, 10).Select(value => value.ToString())],
                     library.Preferences.OfflineParallelismValue - 1,
                     index => {
-                        library.Preferences = library.Preferences with {
-                            OfflineParallelism = index + 1
-                        };
-                        save();
-                    }, editable: false);
+                        library.Preferences.OfflineParallelism = index + 1;
+                        Persist();
+                    }, localize: false);
                 parallelism.Width = 190;
                 parallelism.ToolTip = L.T("同时运行的离线任务，默认 2 个。并行越多，占用内存与显卡越高。");
                 settingsRows.Add(SettingRow("并行处理数量", parallelism, "parallelism"));
             }
         }
-        // FindIndex yields -1 when the current tag is not in Localization.Languages.
-        var languageIndex = Array.FindIndex(Localization.Languages, item => item.Tag == OutputText.LanguageTag);
+        // FindIndex yields -1 when the current code is not in Localization.Languages.
+        var languageIndex = Array.FindIndex(Localization.Languages, item => item.Code == Localization.Current);
         var language = Pick([.. Localization.Languages.Select(item => item.Name)], languageIndex,
-            index => { Localization.Apply(Localization.Languages[index].Tag); refreshOutputNamesAfterLanguage = true; Render(); }, editable: false);
+            index => { library.Preferences.Language = Localization.Languages[index].Code; Persist(); Render(); }, localize: false);
         language.Width = 190;
         settingsRows.Add(SettingRow("语言", language, "language"));
         // The value array must stay in the same order as the labels. An unrecognised stored value
         // gives index -1.
         var appearance = Pick(["跟随系统", "浅色", "深色"],
             Array.IndexOf(["system", "light", "dark"], library.Preferences.Appearance),
-            index => { library.Preferences = library.Preferences with { Appearance = new[] { "system", "light", "dark" }[index] }; save(); ApplyAppearance(); Render(); });
+            index => { library.Preferences.Appearance = new[] { "system", "light", "dark" }[index]; Persist(); ApplyAppearance(); Render(); });
         appearance.Width = 190; settingsRows.Add(SettingRow("外观", appearance, "appearance"));
         if (account != null)
         {
             ComboBox? region = null;
             region = Pick(["中国", "美国"], library.Preferences.US == false ? 0 : 1,
-                index => { library.Preferences = library.Preferences with { US = index != 0 }; save(); region!.Tag = null; Render(); });
+                async index =>
+                {
+                    // The service keeps the region; the preference follows once it has accepted it.
+                    if (Operation() is not { } token) { Render(); return; }
+                    try { await api.Region(index != 0, account?.Username); library.Preferences.US = index != 0; Persist(); }
+                    catch (Exception error) { Error(error, "settings"); }
+                    finally { sessionGate.EndOperation(token); }
+                    region!.Tag = null; Render();
+                });
             region.Width = 190; settingsRows.Add(SettingRow("服务器区域", region, "region"));
         }
         settingsRows.Add(SettingRow("可清理缓存", CacheSettingsControls(), "cache"));
@@ -369,7 +374,7 @@ public partial class MainWindow : Window
         }
 
         var footer = new DockPanel { Margin = new Thickness(0, 24, 0, 0) };
-        var updates = Link("检查更新", () => openURL(InstallationState.WebsiteURL));
+        var updates = Link("检查更新", () => _ = CheckForUpdates(true));
         updates.VerticalAlignment = VerticalAlignment.Center;
         AutomationProperties.SetAutomationId(updates, "settings.checkUpdate");
         DockPanel.SetDock(updates, Dock.Right);
@@ -434,10 +439,11 @@ public partial class MainWindow : Window
 
     Button BatchDownloadButton(string scope, string caption, List<ImageTask> tasks)
     {
-        var button = Button(caption, () => SaveMany(tasks, scope), false, icon: "download", alternate: false);
+        var button = Button(caption, () => SaveMany(tasks, scope), false, "download", false);
         AutomationProperties.SetAutomationId(button, "batch-download." + scope);
-        // Scopes are keyed by name and hold only a weak reference. Buttons from earlier renders
-        // can then be collected, and a re-render replaces the entry for its scope.
+        // Buttons are held weakly because every Render rebuilds them. Dead entries are skipped
+        // during updates rather than keeping old views alive. Reusing a scope key replaces its
+        // previous entry.
         batchDownloadButtons[scope] = (new WeakReference<Button>(button), caption);
         UpdateBatchDownloadButtons();
         return button;
@@ -445,26 +451,26 @@ public partial class MainWindow : Window
 
     void UpdateBatchDownloadButtons()
     {
-        foreach (var (scope, entry) in batchDownloadButtons)
-            if (entry.Button.TryGetTarget(out var button))
-            {
-                // Only the scope being downloaded shows the progress caption. Every batch button
-                // is disabled while any batch runs.
-                var caption = batchDownload?.Scope == scope ? batchDownload.Caption : entry.Caption;
-                SetButtonContent(button, caption, "download", false);
-                button.IsEnabled = batchDownload == null;
-            }
+        foreach (var (scope, (reference, caption)) in batchDownloadButtons)
+        {
+            if (!reference.TryGetTarget(out var button)) continue;
+            // While a batch runs, only the button for its scope shows the progress caption. Every
+            // batch button is disabled so that no second batch can start.
+            var text = batchDownload?.Scope == scope ? batchDownload.Caption : caption;
+            SetButtonContent(button, text, "download", false);
+            button.IsEnabled = batchDownload == null;
+        }
     }
 
     void FinishBatchDownload(BatchDownloadProgress progress)
     {
-        // A finish from a superseded progress object is ignored, so it cannot clear a newer
-        // batch's state.
-        if (!ReferenceEquals(batchDownload, progress))
-            return;
+        // A batch that finishes after a newer one has replaced it must not clear the newer batch's
+        // state.
+        if (batchDownload != progress) return;
         batchDownload = null;
         UpdateBatchDownloadButtons();
     }
+
     FrameworkElement CacheSettingsControls()
     {
         var size = Caption(clearingCache ? "正在清理…" : "正在计算…");

@@ -105,12 +105,12 @@ public partial class MainWindow : Window
         {
             var plan = priceCatalog.Plans.FirstOrDefault(item => item.Goods == column.Goods);
             var card = new StackPanel { HorizontalAlignment = HorizontalAlignment.Stretch };
-            var name = TableText(PlanTitle(column.Goods), true); name.FontWeight = FontWeights.SemiBold;
+            var name = CaptionText(PlanTitle(column.Goods), true); name.FontWeight = FontWeights.SemiBold;
             // 29.90 shows as "¥29.9" and 30 as "¥30", with the same decimal separator in every
             // locale.
-            var price = TableText(plan == null ? "免费" : "¥" + plan.Cny.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture), true);
+            var price = CaptionText(plan == null ? "免费" : "¥" + plan.Cny.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture), true);
             price.FontSize = plan == null ? 16 : 26; price.FontWeight = FontWeights.SemiBold; price.Margin = new Thickness(0, 7, 0, 7);
-            var term = TableText(column.Duration, true); term.SetResourceReference(TextBlock.ForegroundProperty, "MutedText");
+            var term = CaptionText(column.Duration, true); term.SetResourceReference(TextBlock.ForegroundProperty, "MutedText");
             card.Children.Add(name); card.Children.Add(price); card.Children.Add(term);
             head.Add(card);
         }
@@ -122,7 +122,7 @@ public partial class MainWindow : Window
         // Cells needs at least nine entries.
         for (var benefit = 1; benefit < benefits.Length; benefit++)
         {
-            var label = TableText(benefits[benefit], false);
+            var label = CaptionText(benefits[benefit], false);
             label.FontSize = 12;
             label.SetResourceReference(TextBlock.ForegroundProperty, "MutedText");
             var cells = new List<UIElement> { label };
@@ -140,7 +140,7 @@ public partial class MainWindow : Window
                     AutomationProperties.SetName(mark, L.T(supported ? "支持" : "不支持"));
                     cells.Add(mark);
                 }
-                else cells.Add(TableText(cell.Text ?? "—", true));
+                else cells.Add(CaptionText(cell.Text ?? "—", true));
             }
             row(48, cells, true);
         }
@@ -271,6 +271,76 @@ public partial class MainWindow : Window
         return button;
     }
 
+    /// <summary>
+    /// Starts buying a plan: WeChat and Alipay show a QR code in the sheet, the other methods open
+    /// the payment page in its own window. Signed out, the choice waits for sign-in.
+    /// </summary>
+    private async void BeginPurchase(string goods, PaymentMethod method)
+    {
+        if (account is null)
+        {
+            purchaseIntent = (goods, method);
+            Navigate("account");
+            return;
+        }
+        ClosePurchase();
+        if (Operation() is not { } lease) return;
+        // The lease holds off an account change while the purchase is open. While the work below
+        // runs it owns the lease; ClosePurchase ends it once the work is done.
+        purchaseLease = lease;
+        var epoch = purchaseGeneration;
+        var work = new CancellationTokenSource();
+        purchaseWork = work;
+        purchaseMethod = method;
+        purchaseTitle = PlanTitle(goods) + " · " + MethodTitle(method);
+        purchaseSheet = new StackPanel();
+        PrepareModal(420);
+        ModalBody.Children.Add(purchaseSheet);
+        FillPurchaseSheet();
+        Overlay.Visibility = Visibility.Visible;
+        try
+        {
+            if (method is PaymentMethod.Wechat or PaymentMethod.Alipay)
+            {
+                var qr = await api.CreateQRCode(goods, method, account.Username, work.Token);
+                if (purchaseGeneration != epoch) return;
+                paymentQR = qr;
+                expiration = new CancellationTokenSource();
+                _ = RefillWhenExpired(qr, epoch, expiration.Token);
+                FillPurchaseSheet();
+                await LoadQRImage(qr, epoch, work.Token);
+            }
+            else
+            {
+                var entry = await api.PaymentEntry(goods, method, account.Username, work.Token);
+                if (purchaseGeneration != epoch) return;
+                await OpenPaymentWindow(entry, epoch);
+            }
+        }
+        catch (Exception error) when (purchaseGeneration == epoch && !work.IsCancellationRequested)
+        {
+            if (HandleExpiredSession(error)) return;
+            purchaseError = error.Message; SupportReport.Record("notice", error.ToString()); FillPurchaseSheet();
+        }
+        // A purchase that was closed or replaced meanwhile drops its errors.
+        catch (Exception) { }
+        finally
+        {
+            // A purchase closed while its work ran left the lease to the work.
+            if (purchaseGeneration == epoch) purchaseWork = null;
+            else sessionGate.EndOperation(lease);
+            work.Dispose();
+        }
+    }
+
+    /// <summary>Redraws the sheet when the QR code expires, so an expired code is not shown.</summary>
+    private async Task RefillWhenExpired(PaymentQRCode qr, int epoch, CancellationToken cancellation)
+    {
+        try { await Task.Delay(qr.Expires - DateTimeOffset.Now, cancellation); }
+        catch (OperationCanceledException) { return; }
+        if (purchaseGeneration == epoch) FillPurchaseSheet();
+    }
+
     private void FillPurchaseSheet()
     {
         if (purchaseSheet is null) return;
@@ -294,29 +364,29 @@ public partial class MainWindow : Window
         purchaseSheet.Children.Add(header);
         if (paymentHelp)
         {
-            if (Localization.Current == "zh") SheetText("你可以添加客服微信 support_helper 让客服姐姐帮助你哦 :-)", "MutedText");
+            if (Localization.Current == "zh") AddPurchaseNote("你可以添加客服微信 support_helper 让客服姐姐帮助你哦 :-)", "MutedText");
             else
             {
-                SheetText("如需帮助，请发送邮件至 help@support.example", "MutedText");
+                AddPurchaseNote("如需帮助，请发送邮件至 help@support.example", "MutedText");
                 purchaseSheet.Children.Add(Link("发送邮件", () => Process.Start(new ProcessStartInfo("mailto:help@support.example") { UseShellExecute = true })));
             }
             purchaseSheet.Children.Add(Button("返回支付", () => { paymentHelp = false; FillPurchaseSheet(); }));
             return;
         }
         // Precedence: error, then QR code, then open page, then abandoned page, then opening.
-        if (purchaseError is not null) SheetText(purchaseError, "Danger");
+        if (purchaseError is not null) AddPurchaseNote(purchaseError, "Danger");
         else if (paymentQR is { } qr)
         {
             // An expired code is never shown, even if its image has loaded.
-            if (qr.Expires <= DateTimeOffset.Now) SheetText("二维码已过期，请关闭后重新获取。", "Danger");
+            if (qr.Expires <= DateTimeOffset.Now) AddPurchaseNote("二维码已过期，请关闭后重新获取。", "Danger");
             else if (qrImage is not null)
                 purchaseSheet.Children.Add(new System.Windows.Controls.Image { Source = qrImage, Height = 220, Stretch = Stretch.Uniform });
             else
             {
-                if (qrLoadError is not null) SheetText(qrLoadError, "Danger");
+                if (qrLoadError is not null) AddPurchaseNote(qrLoadError, "Danger");
                 else
                 {
-                    Spinner(); SheetText("正在加载二维码…", "MutedText");
+                    Spinner(); AddPurchaseNote("正在加载二维码…", "MutedText");
                 }
                 // The retry carries the current generation, so it does nothing if the purchase has
                 // been replaced by the time it runs.
@@ -324,11 +394,11 @@ public partial class MainWindow : Window
                 retry.IsEnabled = !qrLoading;
                 purchaseSheet.Children.Add(retry);
             }
-            SheetText(WebCopy.Get(purchaseMethod == PaymentMethod.Wechat ? "pay_wechat_mobile" : "alipay_scan"), "MutedText");
+            AddPurchaseNote(WebCopy.Get(purchaseMethod == PaymentMethod.Wechat ? "pay_wechat_mobile" : "alipay_scan"), "MutedText");
         }
-        else if (paymentOpened) { Spinner(); SheetText("支付网页已在大窗口中打开，完成支付后点击下方按钮。", "MutedText"); }
-        else if (paymentAbandoned) SheetText("支付网页已关闭，支付结果请以账户记录为准。", "MutedText");
-        else { Spinner(); SheetText("正在打开支付页面…", "MutedText"); }
+        else if (paymentOpened) { Spinner(); AddPurchaseNote("支付网页已在大窗口中打开，完成支付后点击下方按钮。", "MutedText"); }
+        else if (paymentAbandoned) AddPurchaseNote("支付网页已关闭，支付结果请以账户记录为准。", "MutedText");
+        else { Spinner(); AddPurchaseNote("正在打开支付页面…", "MutedText"); }
         var done = Button("已支付，刷新套餐", VerifyPurchaseReturn, true);
         done.Margin = new Thickness(0, 20, 0, 8); purchaseSheet.Children.Add(done);
         purchaseSheet.Children.Add(Link("无法支付", () => { paymentHelp = true; FillPurchaseSheet(); }));
@@ -455,6 +525,31 @@ public partial class MainWindow : Window
         purchaseLease = null;
     }
 
+    /// <summary>A row's delete: the history page deletes the record, the home list drops the task.</summary>
+    private void RemoveHomeTask(ImageTask task)
+    {
+        if (page == "history") DeleteHistory([task]);
+        else RemoveHomeTasks([task.Id]);
+    }
+
+    /// <summary>Shows the saved file in Explorer.</summary>
+    private void Reveal(ImageTask task)
+    {
+        try { Process.Start(new ProcessStartInfo("explorer.exe", $"/select,\"{task.Saved}\"") { UseShellExecute = true }); }
+        catch (Exception error) { Error(error); }
+    }
+
+    /// <summary>Opens the history with these records selected, so they can be checked there.</summary>
+    private void ChooseRecords(List<ImageTask> tasks)
+    {
+        selected.Clear();
+        selected.UnionWith(tasks.Select(task => task.Id));
+        Navigate("history");
+    }
+
+    /// <summary>Notes a user action in the support log, so a report shows what came before an error.</summary>
+    private static void MarkAction(string action) => SupportReport.Record("action", action);
+
     /// <summary>
     /// Removes tasks from the home list. Work that cannot be recovered becomes a durable
     /// cancellation before it leaves either queue, so a crash cannot bring selected work back.
@@ -494,7 +589,7 @@ public partial class MainWindow : Window
         var kept = queue.Where(id => !cancelled.Contains(id)).ToList();
         queue.Clear(); foreach (var id in kept) queue.Enqueue(id);
         foreach (var id in cancelled)
-            if (localRuns.TryGetValue(id, out var run)) run.cancel.Cancel();
+            if (localRuns.TryGetValue(id, out var run)) run.Cancellation.Cancel();
         RefreshTasks();
     }
 }

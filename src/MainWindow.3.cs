@@ -19,7 +19,6 @@ using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Media;
 using Microsoft.Win32;
-using Resampling;
 
 namespace Brivizo;
 
@@ -431,10 +430,10 @@ partial class MainWindow
         if (chosen.Count == 0) return;
         var bar = new WrapPanel { HorizontalAlignment = HorizontalAlignment.Right };
         var successful = chosen.Where(task => task.State == TaskState.Complete).ToList();
-        var failed = chosen.Where(task => task.State is TaskState.Error or TaskState.Cancelled).ToList();
+        var failed = chosen.Where(task => task.State is TaskState.Failed or TaskState.Cancelled).ToList();
         if (successful.Count > 0) bar.Children.Add(BatchDownloadButton("history", $"下载：{successful.Count} 张", successful));
-        if (failed.Count > 0) bar.Children.Add(Button($"重试失败 · {failed.Count} 张", () => RetryMany(failed), icon: "retry"));
-        var delete = Button("删除记录", () => DeleteMany(chosen), icon: "trash");
+        if (failed.Count > 0) bar.Children.Add(Button($"重试失败 · {failed.Count} 张", () => _ = Retry(failed), icon: "retry"));
+        var delete = Button("删除记录", () => DeleteHistory(chosen), icon: "trash");
         delete.IsEnabled = !deletingHistory;
         bar.Children.Add(delete);
         bar.Children.Add(Button("取消", () =>

@@ -156,13 +156,30 @@ public partial class MainWindow
         Grid.SetColumn(content, 2);
         grid.Children.Add(content);
         var actions = new WrapPanel { VerticalAlignment = VerticalAlignment.Center };
+        // Home rows gather their actions below the text; history rows give each action its own
+        // column. A brush key colours the action.
+        void AddToggle(Button button, string? brushKey, int column)
+        {
+            if (brushKey != null)
+                button.SetResourceReference(ForegroundProperty, brushKey);
+            button.VerticalAlignment = VerticalAlignment.Center;
+            if (!history)
+            {
+                button.Margin = new(0, 0, 8, 0);
+                actions.Children.Add(button);
+                return;
+            }
+            button.Margin = new(4, 0, 0, 0);
+            Grid.SetColumn(button, column);
+            grid.Children.Add(button);
+        }
         // A failed, interrupted or cancelled task with no server id and no known size offers
         // re-adding the file instead of a retry.
         Button primary = task.State switch
         {
             TaskState.Ready => Button("放大", () => Configure(task), false, "home"),
-            TaskState.Complete => Button(history ? "下载" : TaskDownloadCaption(task), () => DownloadResult(task), false, "download"),
-            TaskState.Failed or TaskState.Interrupted or TaskState.Cancelled => task.ServerId == null && (task.Width <= 0 || task.Height <= 0) ? Button("重新添加", Choose) : Button("重试", () => Configure(task), false, "retry"),
+            TaskState.Complete => Button(history ? "下载" : TaskDownloadCaption(task), () => SaveOne(task), false, "download"),
+            TaskState.Failed or TaskState.Interrupted or TaskState.Cancelled => task.ServerId == null && (task.Width <= 0 || task.Height <= 0) ? Button("重新添加", Choose) : Button("重试", () => _ = Retry([task]), false, "retry"),
             TaskState.Uncertain => Button("核对记录", () => ChooseRecords([task])),
             _ => null
         };
@@ -327,7 +344,7 @@ public partial class MainWindow
         if (!CanChooseScale(scaleLimit))
         {
             var upgrade = !Local && account?.Offline() == true && account.OnlinePlanActive == false
-                ? Button("刷新账户", () => _ = RefreshAccount())
+                ? Button("刷新账户", () => _ = Sync())
                 : Button("升级", () => OpenPricePage(), false, "upgrade");
             upgrade.SetResourceReference(BackgroundProperty, "UpgradeFill");
             upgrade.SetResourceReference(ForegroundProperty, "UpgradeText");
@@ -339,7 +356,7 @@ public partial class MainWindow
         settingHeader.Children.Add(Text("放大倍数", bold: true));
         ModalBody.Children.Add(settingHeader);
         var caption = Caption("消耗 2 积分", "MutedText", false);
-        var start = Button("开始放大", () => { MarkAction("放大任务"); Start(task, draft, true, output); }, true, "home");
+        var start = Button("开始放大", () => { MarkAction("放大任务"); CloseOverlay(); Enqueue([task], draft, output); }, true, "home");
         start.IsDefault = true;
         start.Height = start.MinHeight = 40;
         // The scale is checked again here; when it is not allowed, the price page opens and
@@ -359,7 +376,8 @@ public partial class MainWindow
                 below[index].InHome = true;
                 below[index].ChildScale = null;
             }
-            Start(task, draft, true, output);
+            CloseOverlay();
+            Enqueue(below, draft, output);
         });
         batch.Background = Brushes.Transparent;
         batch.BorderThickness = new(0);
@@ -407,6 +425,18 @@ public partial class MainWindow
         ModalBody.Children.Add(actions);
         UpdateEstimate();
         Overlay.Visibility = Visibility.Visible;
+
+        // WebP is offered while the enlarged image stays within its size limit.
+        bool CanSaveWebP(OutputSettings settings) =>
+            !OutputLimits.ExceedsWebP(task.Width, task.Height, draft.Scale, settings with { Format = "webp" });
+
+        // Online runs spend credits by scale; offline runs spend none.
+        void UpdateEstimate()
+        {
+            caption.Text = L.T("消耗 {0} 积分", draft.Credits);
+            caption.Visibility = Local ? Visibility.Collapsed : Visibility.Visible;
+            applyWebPState(CanSaveWebP(output));
+        }
     }
 
     UIElement OutputControls(OutputSettings initial, Action<Action<bool>> registerWebPState, Action<OutputSettings> change)

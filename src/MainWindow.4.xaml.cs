@@ -15,7 +15,6 @@ using Windows.Graphics.Imaging;
 using Windows.Management.Deployment;
 using Windows.Storage;
 using Windows.Storage.Streams;
-using CpuOcr = Brivizo.PaddleOcrEngine;
 using Rectangle = System.Windows.Shapes.Rectangle;
 
 namespace Brivizo;

@@ -273,6 +273,61 @@ public partial class MainWindow
         }
     }
 
+    /// <summary>
+    /// Waits until a running local job ends, then drops the finished ones so their slots free.
+    /// </summary>
+    static async Task WaitForSchedulerChange(List<Task> active)
+    {
+        await Task.WhenAny(active);
+        active.RemoveAll(t => t.IsCompleted);
+    }
+
+    async Task ProcessQueuedTask(ImageTask task, Library owner)
+    {
+        try
+        {
+            // A task with no measured size was never converted, so it cannot be processed.
+            if (task.Width <= 0 || task.Height <= 0) throw new("文件尚未成功转换，请修复原文件后重新添加");
+            if (!CanChooseScale(task.Parameters.Scale)) throw new(WebCopy.Get("upgrade_16"));
+            if (task.Local)
+            {
+                var error = OfflineBlockReason; if (error is not null) throw new(error);
+                if (OutputLimits.ExceedsWebP(task.Width, task.Height, task.Parameters.Scale, owner.OutputFor(task))) throw new(OutputLimits.WebPMessage());
+                await RunLocal(task, owner); RefreshTasks(); return;
+            }
+            task.State = TaskState.Uploading; owner.Save(); RefreshTasks();
+            var signature = await api.Sign(task);
+            try { await api.Upload(task.Source, signature); }
+            catch
+            {
+                // If the upload fails, sign again for the other storage target and try once more;
+                // a second failure propagates.
+                signature = await api.Sign(task, signature.Storage == "r2" ? "oss_acc" : "r2");
+                await api.Upload(task.Source, signature);
+            }
+            // The plan is checked again after the upload, since the account may have changed while
+            // it ran.
+            if (!CanChooseScale(task.Parameters.Scale)) throw new(WebCopy.Get("upgrade_16"));
+            task.State = TaskState.Submitting; owner.Save(); RefreshTasks();
+            try { task.ServerId = await api.Create(task, signature); task.State = TaskState.Waiting; owner.Save(); }
+            catch (MutationPreflightFailure ex) { task.State = TaskState.Failed; task.Error = ex.Message; owner.Save(); throw; }
+            catch (APIRejection e) { task.State = TaskState.Failed; task.Error = e.Message; owner.Save(); throw; }
+            catch { task.State = TaskState.Uncertain; task.Error = "任务提交未确认，请核对网页记录，不会自动重发。"; owner.Save(); throw; }
+        }
+        catch (OperationCanceledException) when (task.Local) { task.State = TaskState.Cancelled; task.Error = null; owner.Save(); }
+        catch (Exception e)
+        {
+            // A local task already marked Cancelled by RemoveHomeTasks keeps that state instead of
+            // becoming Failed.
+            if (task.Local && task.State == TaskState.Cancelled) return;
+            // Uncertain and Complete are kept so the error cannot hide a job that may exist on the
+            // server or a finished result.
+            if (task.State is not TaskState.Uncertain and not TaskState.Complete) { task.State = TaskState.Failed; task.Error = e.Message; }
+            TaskError(task, e.Message, owner);
+        }
+        RefreshTasks();
+    }
+
     void RefreshTasks()
     {
         if (page == "history")
@@ -304,7 +359,7 @@ public partial class MainWindow
                 CheckOfflineReady(scope);
                 return;
             }
-            foreach (ImageTask task in tasks.Where(t => t.State is TaskState.Failed or TaskState.Expired or TaskState.Cancelled).ToList())
+            foreach (ImageTask task in tasks.Where(t => t.State is TaskState.Failed or TaskState.Interrupted or TaskState.Cancelled).ToList())
             {
                 if (sessionGate.Expiring)
                     break;
@@ -394,7 +449,7 @@ public partial class MainWindow
                             // While the runtime installed, the task may have been removed, hidden,
                             // moved out of home or already retried elsewhere.
                             if (!owner.Tasks.Contains(task) || task.Hidden || wasInHome && !task.InHome
-                                || task.State is not (TaskState.Failed or TaskState.Expired or TaskState.Cancelled))
+                                || task.State is not (TaskState.Failed or TaskState.Interrupted or TaskState.Cancelled))
                                 continue; // removed or decided while waiting for runtime installation
                         }
                         // Shutdown skips refresh and draining, though finally still ends the

@@ -100,6 +100,18 @@ public partial class MainWindow
         return panel;
     }
 
+    /// <summary>Adds one row to a grid and fills its columns left to right.</summary>
+    static void Row(Grid grid, UIElement[] cells)
+    {
+        grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        for (int column = 0; column < cells.Length; column++)
+        {
+            Grid.SetRow(cells[column], grid.RowDefinitions.Count - 1);
+            Grid.SetColumn(cells[column], column);
+            grid.Children.Add(cells[column]);
+        }
+    }
+
     static ComboBox Pick(string[] items, int selected, Action<int> change, bool localize = true)
     {
         ComboBox box = new() { ItemsSource = localize ? items.Select(item => L.T(item)).ToArray() : items, SelectedIndex = selected };

@@ -20,7 +20,6 @@ using System.Windows.Media.Imaging;
 namespace Brivizo;
 
 public partial class MainWindow : Window {
-    sealed record Session(Account Account, CookieRecord[] Cookies);
 
     private bool refreshPending;
     bool authenticating;
@@ -29,19 +28,6 @@ public partial class MainWindow : Window {
     Window receiptWindow;
     bool cloudSessionRejected;
     const string SessionExpiredMessage = "登录已失效，请重新登录。";
-    enum BatchDownloadState { Preparing, Downloading, Paused, Completed, Cancelled }
-    sealed class BatchDownloadProgress(string directory, CancellationTokenSource cancellation) {
-        public string Directory { get; } = directory;
-        public CancellationTokenSource Cancellation { get; } = cancellation;
-        public BatchDownloadState State { get; set; } = BatchDownloadState.Preparing;
-        public int Total { get; set; }
-        public int Completed { get; set; }
-        public string Name { get; set; } = "";
-        public double? Percent { get; set; }
-        public bool PauseRequested { get; set; }
-        public bool CancelMessageShown { get; set; }
-        public bool ProtectionChecked { get; set; }
-    }
     BatchDownloadProgress batchDownload;
     Library library;
     private Account account;
@@ -133,7 +119,7 @@ public partial class MainWindow : Window {
     }
     private void FinishExpiredSession() {
         // Gives up if another session change holds the gate; the account is then left as is.
-        if (!sessionGate.BeginChange(clearCaches: false, clearSelection: true)) return;
+        if (!sessionGate.BeginChange(false, expired: true)) return;
         try {
             if (account is null) return;
             // A null username opens the guest library, which replaces the signed-out account's
@@ -143,7 +129,7 @@ public partial class MainWindow : Window {
             ClearLocalSession(owner);
             ShowNotice(SessionExpiredMessage, NoticeKind.Info, "account");
             BuildInfo.WriteLog("sync.log", "session expired; local sign-out");
-        } catch (Exception error) { Error(error, "account"); } finally { sessionGate.EndChange(restoreNavigation: true); }
+        } catch (Exception error) { Error(error, "account"); } finally { sessionGate.EndChange(expired: true); }
     }
     /// <summary>
     /// Overlapping requests are coalesced. A call made during a sync or history deletion only sets
@@ -295,11 +281,11 @@ public partial class MainWindow : Window {
         DockPanel.SetDock(upgrade, Dock.Left);
         actions.Children.Add(upgrade);
         var links = new WrapPanel { HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Center };
-        accountRefreshAction = Link("刷新账户", RefreshAccountNow);
+        accountRefreshAction = Link("刷新账户", () => _ = Sync());
         accountRefreshAction.IsEnabled = !syncing;
         links.Children.Add(accountRefreshAction);
         links.Children.Add(Link("修改密码", Password));
-        links.Children.Add(Link("退出登录", SignOut));
+        links.Children.Add(Link("退出登录", () => _ = Logout()));
         var delete = Link("删除账户", DeleteAccount);
         delete.SetResourceReference(Control.ForegroundProperty, "Danger");
         links.Children.Add(delete);
@@ -342,7 +328,7 @@ public partial class MainWindow : Window {
                 var receipt = new StackPanel();
                 // The receipt cell stays empty unless the value is an absolute URI that
                 // IsReceiptURL accepts.
-                if (Uri.TryCreate(purchase.Receipt, UriKind.Absolute, out var url) && IsReceiptURL(url)) receipt.Children.Add(Link("收据", () => _ = ShowReceipt(url, false)));
+                if (Uri.TryCreate(purchase.Receipt, UriKind.Absolute, out var url) && IsReceiptURL(url)) receipt.Children.Add(Link("收据", () => OpenReceipt(url)));
                 Row(orders, [Caption(purchase.Id, "TextColor"), Caption(PlanTitle(purchase.Name), "TextColor"), Caption(purchase.Paid, "TextColor"), Caption("—", "MutedText"), receipt]);
             }
             Body.Children.Add(orders);
@@ -362,7 +348,7 @@ public partial class MainWindow : Window {
             password.Clear();
             if (name == "" || value == "") { ShowNotice("请输入用户名和密码", NoticeKind.Error, "account"); return; }
             // Refused while another session change is in progress.
-            if (!BeginSessionChange(clearCaches: false)) return;
+            if (!BeginSessionChange()) return;
             var guest = library;
             authenticating = true;
             form.IsEnabled = false;
@@ -388,7 +374,7 @@ public partial class MainWindow : Window {
                 Localization.SetLanguage(library.Preferences.Language);
                 if (priceCatalog is not null) priceCatalog = CachedPrices();
                 ApplyAppearance();
-            } catch (Exception error) { api.ClearCookies(); CredentialStore.Remove(SessionPath); Error(error, "account"); } finally { authenticating = false; sessionGate.EndChange(restoreNavigation: false); form.IsEnabled = true; SetButtonContent(signIn, register.IsChecked == true ? "注册" : "登录", null, false); }
+            } catch (Exception error) { api.ClearCookies(); CredentialStore.Remove(SessionPath); Error(error, "account"); } finally { authenticating = false; sessionGate.EndChange(); form.IsEnabled = true; SetButtonContent(signIn, register.IsChecked == true ? "注册" : "登录", null, false); }
             // Runs after finally has ended the session change, and only when sign-in succeeded. A
             // purchase started while signed out resumes on the price page.
             if (account is not null) {
@@ -409,7 +395,7 @@ public partial class MainWindow : Window {
         // sign-in.
         password.PreviewKeyDown += (_, key) => { if (key.Key != Key.Return) return; key.Handled = true; if (signIn.IsEnabled) signIn.RaiseEvent(new(System.Windows.Controls.Primitives.ButtonBase.ClickEvent)); };
         register.Click += (_, _) => SetButtonContent(signIn, register.IsChecked == true ? "注册" : "登录", null, false);
-        form.Children.Add(LoginField(user, "邮箱 / 用户名", 0, "you@example.com", password: true));
+        form.Children.Add(LoginField(user, "邮箱 / 用户名", 0, "you@example.com", true));
         form.Children.Add(LoginField(password, "密码", 1, "", true));
         form.Children.Add(register);
         form.Children.Add(signIn);

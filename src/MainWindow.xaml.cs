@@ -67,7 +67,7 @@ public partial class MainWindow : Window {
 		ApplyWindowSize();
 	        Overlay.IsVisibleChanged += (_, args) => { if (args.NewValue is true) UIInteraction.FadeIn(Overlay, 0); };
         PageScroll.ScrollChanged += (_, _) => QueueMoreHistory();
-	        timer.Tick += async (_, _) => { FinishExpiredSession(); await Poll(); };
+	        timer.Tick += async (_, _) => { FinishExpiredSession(); await PollCloudTasks(); };
 		        timer.Start();
 		        taskProgressClock.Tick += (_, _) => RefreshTaskProgress();
 	        // Next(0, 7201) adds 0 to 7200 seconds, so each interval falls between 24 and 26

@@ -14,6 +14,13 @@ namespace Brivizo
         /// Always true for any settings value.
         /// </summary>
         public bool Supported => true;
+
+        /// <summary>
+        /// The settings a task's result is exported with: WebP that the enlarged image would
+        /// outgrow falls back to the original format.
+        /// </summary>
+        public OutputSettings ForExport(ImageTask task) =>
+            OutputLimits.ExceedsWebP(task.Width, task.Height, task.Parameters.Scale, this) ? this with { Format = "original" } : this;
     }
 
     public static class OutputLimits
