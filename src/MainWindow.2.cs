@@ -264,7 +264,7 @@ public partial class MainWindow : Window
         }
         Section("文件保存");
         var autosave = new ToggleButton { IsChecked = library.Preferences.Autosave, Style = (Style)Application.Current.FindResource("ToggleSwitch") };
-        autosave.Click += (_, _) => { library.Preferences.Autosave = autosave.IsChecked == true; Persist(); };
+        autosave.Click += (_, _) => SetAutosave(autosave.IsChecked == true);
         var fileSettings = new StackPanel();
         fileSettings.Children.Add(SettingRow("完成后自动保存", autosave, "autosave"));
         if (library.Preferences.Autosave)
@@ -367,10 +367,10 @@ public partial class MainWindow : Window
         settingsRows.Add(SettingRow("可清理缓存", CacheSettingsControls(), "cache"));
         settingsRows.Add(SettingRow("错误信息", Button("查看并复制", ShowSupportReport, false), "diagnostics"));
         Rows(settingsRows.ToArray());
-        if (account?.Offline() == true && engine.Supported)
+        if (account?.Offline() == true)
         {
             Section("本机放大");
-            Rows(EngineSettingsRow());
+            Rows(engine.Supported ? EngineSettingsRow() : EngineUnsupportedRow());
         }
 
         var footer = new DockPanel { Margin = new Thickness(0, 24, 0, 0) };

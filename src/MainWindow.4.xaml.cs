@@ -28,9 +28,7 @@ public partial class MainWindow : Window {
         // Keep this library so results from the awaited poll are committed to the same library
         // that was queried.
         var owner = library;
-        var pending = owner.Tasks
-            .Where(t => !t.Local && t.Active && t.ServerId != null && !retrying.Contains(t.Id))
-            .ToList();
+        var pending = owner.Tasks.Where(CanRefresh).ToList();
         // Drop progress entries for tasks no longer pending, even when nothing is left to poll.
         foreach (var id in cloudTaskProgress.Keys.Except(pending.Select(task => task.Id)).ToArray()) {
             cloudTaskProgress.Remove(id);
