@@ -123,8 +123,13 @@ public static class Localization
             var match = item.Pattern.Match(source);
             if (!match.Success) continue;
             if (!item.Values.TryGetValue(lang, out var result) && !item.Values.TryGetValue("en", out result)) continue;
+            // Each captured part is looked up as a whole string first, then as a template.
             for (var group = 1; group < match.Groups.Count; group++)
-                result = result.Replace("{" + (group - 1) + "}", Match(match.Groups[group].Value, lang, depth + 1) ?? match.Groups[group].Value);
+            {
+                var part = match.Groups[group].Value;
+                var whole = Strings!.TryGetValue(part, out var entry) && (entry.TryGetValue(lang, out var text) || entry.TryGetValue("en", out text)) ? text : null;
+                result = result.Replace("{" + (group - 1) + "}", whole ?? Match(part, lang, depth + 1) ?? part);
+            }
             return result;
         }
         return null;

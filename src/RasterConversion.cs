@@ -47,17 +47,13 @@ public static class RasterConversion {
 		}
 	}
 
-	/// <summary>Actual upload image pixels after EXIF rotation. Pinging avoids full decode at ingestion.</summary>
+	/// <summary>
+	/// Actual upload image pixels after EXIF rotation, the size Inspect reports and ImageFiles
+	/// reads. Pinging avoids full decode at ingestion.
+	/// </summary>
 	public static (int Width, int Height) Dimensions(string source) {
-		lock (MagickGate) {
-			using var image = new MagickImage();
-			image.Ping(source);
-			// Only HEIC images with a quarter-turn orientation swap width and height; every other
-			// format reports the stored size.
-			var rotate = image.Format == MagickFormat.Heic && image.Orientation is OrientationType.LeftTop or OrientationType.RightTop or OrientationType.RightBottom or OrientationType.LeftBottom;
-			// The checked conversion throws OverflowException if a dimension exceeds int.MaxValue.
-			return rotate ? checked(((int)image.Height, (int)image.Width)) : checked(((int)image.Width, (int)image.Height));
-		}
+		var (width, height, _) = Inspect(source);
+		return (width, height);
 	}
 
 	/// <summary>Whether an export exceeds 16,384 px on a side or 64 MP in total.</summary>

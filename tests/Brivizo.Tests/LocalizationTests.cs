@@ -23,7 +23,8 @@ public class LocalizationTests : IDisposable
         // Text formatted before translation is matched against the templates, longest first.
         Assert.Equal("5 images left this period", L.T("当前周期剩余 5 张"));
         Assert.Equal("Download (3)", L.T("下载：3 张"));
-        // A captured part is matched against the templates again.
+        // A captured part is looked up as a whole string, then matched against the templates again.
+        Assert.Equal("Saving failed: The image isn't finished yet.", L.T("保存失败：图片尚未完成"));
         Assert.Equal("Sync didn't complete: The operation didn't complete: quota", L.T("同步未完成：" + "操作未完成：quota"));
         // Unknown text and text with no Chinese come back unchanged.
         Assert.Equal("未知的文字", L.T("未知的文字"));

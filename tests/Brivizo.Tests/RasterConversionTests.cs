@@ -43,7 +43,10 @@ public sealed class RasterConversionTests : IDisposable
     public void ConvertWritesAnUprightFirstFramePngIntoTheCache()
     {
         var cache = Path.Combine(root, "cache");
-        var turned = RasterConversion.Convert(Make(MagickFormat.Jpeg, 6), cache);
+        var jpeg = Make(MagickFormat.Jpeg, 6);
+        // A JPEG kept in place gets the same upright size as its conversion.
+        Assert.Equal((20, 40), RasterConversion.Dimensions(jpeg));
+        var turned = RasterConversion.Convert(jpeg, cache);
         Assert.Equal((20, 40), (turned.Width, turned.Height));
         Assert.Equal(new FileInfo(turned.Source).Length, turned.Bytes);
         Assert.Equal((20, 40, "png"), RasterConversion.Inspect(turned.Source));
