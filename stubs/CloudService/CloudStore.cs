@@ -13,12 +13,14 @@ namespace Brivizo.Stubs;
 public sealed class CloudStore(IConfiguration settings)
 {
     public const int FreeQuota = 10;
+    /// <summary>The output pixels an upscale makes each second, which the estimate of a new task is worked out from.</summary>
+    const long PixelsPerSecond = 4_000_000;
     static readonly Dictionary<string, int> Quotas = new() { ["basic"] = 200, ["std"] = 500, ["pro"] = 1500 };
 
     sealed class User { public string Name = "", Password = ""; public bool Us; public int Free = FreeQuota; public List<PlanRow> Plans = []; }
     sealed class PlanRow { public string Id = "", Goods = ""; public int Quota, Remain; public DateTime Start, End; }
     sealed class Upload { public string Owner = "", Type = ""; public byte[]? Data; }
-    sealed class Job { public long Fid; public string Owner = "", Created = "", State = "new"; public JsonElement Log; public byte[] Input = []; public int Passes, Run; public byte[]? Result; }
+    sealed class Job { public long Fid; public string Owner = "", Created = "", State = "new"; public JsonElement Log; public byte[] Input = []; public int Passes, Run; public long Pixels; public byte[]? Result; }
     sealed class Order { public string Oid = "", Owner = "", Goods = "", Method = ""; public DateTime? Paid; }
 
     readonly object gate = new();
@@ -112,31 +114,43 @@ public sealed class CloudStore(IConfiguration settings)
         lock (gate) return uploads.TryGetValue(key, out var upload) && upload.Data is not null ? (upload.Data, upload.Type) : null;
     }
 
-    /// <summary>Creates a task from the client's conf JSON and starts its upscale. Returns a status and the fid.</summary>
-    public (string Status, string? Fid) Submit(string name, JsonElement conf)
+    /// <summary>
+    /// Creates a task from the client's conf JSON and starts its upscale. Returns a status, the fid and the seconds
+    /// until it should be done: the output pixels of the tasks not yet finished and of this one, at PixelsPerSecond.
+    /// </summary>
+    public (string Status, string? Fid, long Seconds) Submit(string name, JsonElement conf)
     {
         int x2, noise; string style, input;
         try { (x2, noise, style, input) = (conf.GetProperty("x2").GetInt32(), conf.GetProperty("noise").GetInt32(), conf.GetProperty("style").GetString()!, conf.GetProperty("input").GetString()!); }
-        catch (Exception e) when (e is KeyNotFoundException or InvalidOperationException or FormatException) { return ("param_error", null); }
-        if (x2 is < 1 or > 4 || noise is < -1 or > 3 || style is not ("photo" or "art") || !Uri.TryCreate(input, UriKind.Absolute, out var url)) return ("param_error", null);
+        catch (Exception e) when (e is KeyNotFoundException or InvalidOperationException or FormatException) { return ("param_error", null, 0); }
+        if (x2 is < 1 or > 4 || noise is < -1 or > 3 || style is not ("photo" or "art") || !Uri.TryCreate(input, UriKind.Absolute, out var url)) return ("param_error", null, 0);
         var segments = url.AbsolutePath.Split('/', StringSplitOptions.RemoveEmptyEntries);
         Job job;
+        long ahead;
         lock (gate)
         {
             var user = users[name];
-            if (segments is not ["files", var key, ..] || !uploads.TryGetValue(key, out var upload) || upload.Owner != name || upload.Data is null) return ("param_error", null);
+            if (segments is not ["files", var key, ..] || !uploads.TryGetValue(key, out var upload) || upload.Owner != name || upload.Data is null) return ("param_error", null, 0);
             // 8x and 16x need an active plan; 16x takes two credits.
-            if (x2 > 2 && !Active(user)) return ("param_error", null);
+            if (x2 > 2 && !Active(user)) return ("param_error", null, 0);
             var credits = x2 == 4 ? 2 : 1;
             var plan = user.Plans.FirstOrDefault(p => p.Start <= DateTime.UtcNow && DateTime.UtcNow < p.End && p.Remain >= credits);
             if (plan is not null) plan.Remain -= credits;
             else if (user.Free >= credits) user.Free -= credits;
-            else return ("month_limit", null);
-            job = new Job { Fid = ++nextFid, Owner = name, Created = Time(DateTime.UtcNow), Log = conf.Clone(), Input = upload.Data, Passes = x2 };
+            else return ("month_limit", null, 0);
+            job = new Job { Fid = ++nextFid, Owner = name, Created = Time(DateTime.UtcNow), Log = conf.Clone(), Input = upload.Data, Passes = x2, Pixels = Pixels(upload.Data) << 2 * x2 };
+            ahead = jobs.Values.Where(j => j.State is "new" or "process").Sum(j => j.Pixels);
             jobs[job.Fid] = job;
         }
         Start(job);
-        return ("ok", job.Fid.ToString(CultureInfo.InvariantCulture));
+        return ("ok", job.Fid.ToString(CultureInfo.InvariantCulture), (ahead + job.Pixels + PixelsPerSecond - 1) / PixelsPerSecond);
+    }
+
+    /// <summary>The pixels of an uploaded image; none when it can't be read, as its upscale will then fail.</summary>
+    static long Pixels(byte[] data)
+    {
+        try { var info = new MagickImageInfo(data); return (long)info.Width * info.Height; }
+        catch (MagickException) { return 0; }
     }
 
     void Start(Job job)

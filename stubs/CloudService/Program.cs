@@ -69,8 +69,8 @@ public static class CloudService
             JsonElement conf;
             try { conf = JsonDocument.Parse((await c.Request.ReadFormAsync())["conf"].ToString()).RootElement; }
             catch (JsonException) { return Status("param_error"); }
-            var (status, fid) = store.Submit(name, conf);
-            return fid is null ? Status(status) : Results.Json(new { status, info = fid, time = 30 });
+            var (status, fid, time) = store.Submit(name, conf);
+            return fid is null ? Status(status) : Results.Json(new { status, info = fid, time });
         });
         app.MapGet("/free", (HttpContext c) => Who(c) is not { } name ? noLogin
             : Fids(c) is { } fids ? Results.Json(store.Poll(name, fids, Origin(c))) : Status("param_error"));

@@ -55,12 +55,13 @@ public sealed class CloudTests : IAsyncLifetime
         return new ImageTask { Name = "cat.png", Source = path, Width = 6, Height = 4, Bytes = new FileInfo(path).Length, Local = false, Parameters = new(scale, "photo", 0) };
     }
 
-    /// <summary>What ProcessQueuedTask does for an online task: sign, upload, create.</summary>
+    /// <summary>What ProcessQueuedTask does for an online task: sign, upload, submit, and keep the id and estimate.</summary>
     async Task<string> Send(ImageTask task)
     {
         var signature = await api.Sign(task);
         await api.Upload(task.Source, signature);
-        return await api.Create(task, signature, User);
+        (task.ServerId, task.EstimatedReadyAt) = await api.Submit(task, signature, User);
+        return task.ServerId;
     }
 
     async Task<RemoteState> Finished(string id)
@@ -118,6 +119,7 @@ public sealed class CloudTests : IAsyncLifetime
         await api.Login(User, Password, register: true);
         var task = Picture(4);
         var id = await Send(task);
+        Assert.True(task.EstimatedReadyAt > DateTimeOffset.UtcNow);
         var done = await Finished(id);
         Assert.Equal(TaskState.Complete, done.State);
         var result = Path.Combine(folder, "result.png");
