@@ -309,11 +309,7 @@ public partial class MainWindow
             // it ran.
             if (!CanChooseScale(task.Parameters.Scale)) throw new(WebCopy.Get("upgrade_16"));
             task.State = TaskState.Submitting; owner.Save(); RefreshTasks();
-            try
-            {
-                var submitted = await api.Submit(task, signature, account?.Username, account?.CanUseOnlineHighScale == true);
-                (task.ServerId, task.EstimatedReadyAt) = submitted; task.State = TaskState.Waiting; owner.Save();
-            }
+            try { (task.ServerId, task.EstimatedReadyAt) = await api.Submit(task, signature, account?.Username, account?.CanUseOnlineHighScale == true); task.State = TaskState.Waiting; owner.Save(); }
             catch (MutationPreflightFailure ex) { task.State = TaskState.Failed; task.Error = ex.Message; owner.Save(); throw; }
             catch (APIRejection e) { task.State = TaskState.Failed; task.Error = e.Message; owner.Save(); throw; }
             catch { task.State = TaskState.Uncertain; task.Error = "任务提交未确认，请核对网页记录，不会自动重发。"; owner.Save(); throw; }
