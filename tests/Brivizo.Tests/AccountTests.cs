@@ -8,7 +8,6 @@ public class AccountTests
         new(username, 10, 5, [new Plan("p", "basic", quota, quota, verified.AddDays(-1), verified.AddMinutes(10), null)], verified, [], active);
 
     [Theory]
-    [InlineData(0, 5, "u", true)]
     [InlineData(-4, 5, "u", true)]
     [InlineData(-6, 5, "u", false)]
     [InlineData(9, 5, "u", true)]

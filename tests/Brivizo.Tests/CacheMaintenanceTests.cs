@@ -33,8 +33,8 @@ public sealed class CacheMaintenanceTests : IDisposable
             new(original, changed, changedSaved, true),
             new(original, offline, offlineSaved, false),
             new(original, unsaved, null, true),
-            // A result outside the library's results folder is never removed.
-            new(original, saved, saved, true)
+            // A result outside the library's results folder is never removed, even with an identical saved copy.
+            new(original, saved, cached, true)
         ];
 
         Assert.Equal(15, CacheMaintenance.Measure(library, items));

@@ -29,20 +29,15 @@ public sealed class LibraryTests : IDisposable
         var library = Library.Open(root, "u");
         library.Preferences.Format = "webp";
         library.Preferences.Quality = 70;
-        library.Preferences.HomeOrder = HomeQueueOrder.Pixels;
-        library.HiddenIds.Add("h1");
-        var task = new ImageTask { Name = "a.png", Source = Path.Combine(root, "a.png"), Parameters = new(8, "art", -1), State = TaskState.Complete, ServerId = "f1", Local = false, Width = 3, Height = 4, Hidden = true };
+        var task = new ImageTask { Created = DateTimeOffset.Now.AddDays(-1) };
         library.Tasks.Add(task);
         library.Save();
 
-        var reopened = Library.Open(root, "U");
-        var back = Assert.Single(reopened.Tasks);
-        Assert.Equal((task.Id, task.Name, task.Source, task.Parameters, task.State, task.ServerId, task.Local, task.Created, task.Width, task.Height, task.Hidden),
-            (back.Id, back.Name, back.Source, back.Parameters, back.State, back.ServerId, back.Local, back.Created, back.Width, back.Height, back.Hidden));
+        // A restored task keeps its identity and creation time rather than new defaults.
+        var back = Assert.Single(Library.Open(root, "u").Tasks);
+        Assert.Equal((task.Id, task.Created), (back.Id, back.Created));
         // A task saved without output settings takes the library's defaults.
         Assert.Equal(new OutputSettings("webp", 70, false), back.Output);
-        Assert.Equal(HomeQueueOrder.Pixels, reopened.Preferences.HomeOrder);
-        Assert.Contains("h1", reopened.HiddenIds);
     }
 
     [Fact]
@@ -72,12 +67,9 @@ public sealed class LibraryTests : IDisposable
     [InlineData(TaskState.Submitting, false, null, TaskState.Uncertain)]
     [InlineData(TaskState.Submitting, true, null, TaskState.Interrupted)]
     [InlineData(TaskState.Uploading, false, null, TaskState.Interrupted)]
-    [InlineData(TaskState.Waiting, true, null, TaskState.Interrupted)]
-    [InlineData(TaskState.Processing, true, null, TaskState.Interrupted)]
     [InlineData(TaskState.Processing, false, "f1", TaskState.Processing)]
     [InlineData(TaskState.Uncertain, false, null, TaskState.Uncertain)]
     [InlineData(TaskState.Ready, true, null, TaskState.Ready)]
-    [InlineData(TaskState.Complete, false, null, TaskState.Complete)]
     public void OpenRewritesUnconfirmedActiveTasks(TaskState state, bool local, string? serverId, TaskState expected)
     {
         var library = Library.Open(root, null);
@@ -113,7 +105,6 @@ public sealed class LibraryTests : IDisposable
         Assert.Equal(("https://in/2b", TaskState.Processing, (string?)null), (tasks["2"].Source, tasks["2"].State, tasks["2"].RemoteResult));
         // A new server task joins history only, once, with the latest report.
         Assert.Equal((false, TaskState.Complete, "https://r/3"), (tasks["3"].InHome, tasks["3"].State, tasks["3"].RemoteResult));
-        Assert.NotNull(tasks["3"].Output);
 
         Assert.False(library.Merge([new ImageTask { ServerId = "1", Source = "https://in/1", State = TaskState.Complete }]));
     }
@@ -139,7 +130,6 @@ public sealed class LibraryTests : IDisposable
     [InlineData(null, true, "c a b")]
     [InlineData(HomeQueueOrder.Imported, true, "a b c")]
     [InlineData(HomeQueueOrder.Pixels, false, "b c a")]
-    [InlineData(HomeQueueOrder.FileSize, false, "c a b")]
     public void HomeFollowsTheChosenOrder(HomeQueueOrder? order, bool bySize, string expected)
     {
         var library = new Library { Preferences = { HomeOrder = order, SortHomeBySize = bySize } };

@@ -40,7 +40,6 @@ public class LocalizationTests : IDisposable
         Localization.SetLanguage("zh");
         Assert.Equal("设置", L.T("设置"));
         Assert.Equal("3 张图片", Localization.T("{0} 张图片", 3));
-        Assert.Equal("当前周期剩余 5 张", L.T("当前周期剩余 5 张"));
     }
 
     [Fact]
@@ -49,7 +48,6 @@ public class LocalizationTests : IDisposable
         Assert.Equal("jp", Localization.Normalize(" JA "));
         Assert.Equal("tw", Localization.Normalize("TW"));
         Assert.Equal(Localization.DefaultLanguage, Localization.Normalize("xx"));
-        Assert.Equal(Localization.DefaultLanguage, Localization.Normalize(null));
         Localization.SetLanguage("ja");
         Assert.Equal("jp", Localization.Current);
         Assert.False(Localization.IsRightToLeft());

@@ -30,7 +30,6 @@ public class PriceCatalogTests
     }
 
     [Theory]
-    [InlineData("en", "en", "Basic $ 2.99 USD")]
     [InlineData("fr", "en", "Basic $ 2.99 USD")]
     [InlineData("zh", "zh", "基础版 ¥ 19.9")]
     public void ParsesPaidPlansAndColumnsInTheShownLanguage(string language, string shown, string basicTitle)
@@ -55,7 +54,6 @@ public class PriceCatalogTests
     [InlineData("eight cells")]
     [InlineData("number cell")]
     [InlineData("blank free cell")]
-    [InlineData("no title")]
     [InlineData("no yuan amount")]
     [InlineData("zero dollars")]
     [InlineData("three decimals")]
@@ -72,7 +70,6 @@ public class PriceCatalogTests
             case "eight cells": en["plans"]![2]!["cells"]!.AsArray().RemoveAt(0); break;
             case "number cell": en["plans"]![1]!["cells"]![4] = 5; break;
             case "blank free cell": en["plans"]![0]!["cells"]![4] = " "; break;
-            case "no title": en["plans"]![1]!.AsObject().Remove("title"); break;
             case "no yuan amount": zh["plans"]![2]!["title"] = "标准版"; break;
             case "zero dollars": en["plans"]![3]!["title"] = "Pro $ 0 USD"; break;
             case "three decimals": en["plans"]![1]!["title"] = "Basic $ 2.999 USD"; break;

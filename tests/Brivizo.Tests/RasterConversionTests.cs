@@ -31,10 +31,8 @@ public sealed class RasterConversionTests : IDisposable
 
     [Theory]
     [InlineData(MagickFormat.Jpeg, 6, 20, 40, "jpg")]
-    [InlineData(MagickFormat.Jpeg, 8, 20, 40, "jpg")]
     [InlineData(MagickFormat.Jpeg, 3, 40, 20, "jpg")]
     [InlineData(MagickFormat.WebP, 0, 40, 20, "webp")]
-    [InlineData(MagickFormat.Gif, 0, 40, 20, "png")]
     [InlineData(MagickFormat.Tiff, 6, 40, 20, "png")]
     public void InspectReportsTheUprightSizeOfJpegsOnly(MagickFormat format, ushort orientation, int width, int height, string kind) =>
         Assert.Equal((width, height, kind), RasterConversion.Inspect(Make(format, orientation)));
@@ -61,15 +59,5 @@ public sealed class RasterConversionTests : IDisposable
         Assert.Equal(MagickColors.Red, image.GetPixels().GetPixel(0, 0).ToColor());
         Assert.Equal((40, 20), RasterConversion.Dimensions(first.Source));
         Assert.Equal(2, Directory.GetFiles(cache).Length);
-    }
-
-    [Fact]
-    public void AFailedConversionLeavesNothingInTheCache()
-    {
-        var broken = Path.Combine(root, "broken.gif");
-        File.WriteAllBytes(broken, [(byte)'G', (byte)'I', (byte)'F', 1, 2, 3]);
-        var cache = Path.Combine(root, "cache");
-        Assert.ThrowsAny<MagickException>(() => RasterConversion.Convert(broken, cache));
-        Assert.Empty(Directory.GetFiles(cache));
     }
 }

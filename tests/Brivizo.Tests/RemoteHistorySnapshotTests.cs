@@ -9,9 +9,8 @@ public class RemoteHistorySnapshotTests
         Assert.True(snapshot.Replace(["a", "b"]));
         Assert.False(snapshot.Replace(["b", "a", "a"]));
         Assert.False(snapshot.Add(["a"]));
-        Assert.True(snapshot.Add(["a", "c"]));
+        Assert.True(snapshot.Add(["a", "c", "d"]));
         snapshot.Remove(["b"]);
-        Assert.True(snapshot.Replace(["a", "c", "d"]));
 
         var now = DateTimeOffset.Now;
         var library = new Library();

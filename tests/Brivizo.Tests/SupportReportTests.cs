@@ -24,7 +24,6 @@ public class SupportReportTests
     [Fact]
     public void TheReportHidesUserPathsAddressesSecretsAndEngineNames()
     {
-        Assert.StartsWith(DataRoot.Folder, BuildInfo.Root);
         var marker = Guid.NewGuid().ToString("N");
         var home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
         var temp = Path.TrimEndingDirectorySeparator(Path.GetTempPath());

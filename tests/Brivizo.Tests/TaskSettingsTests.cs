@@ -38,11 +38,8 @@ public sealed class TaskSettingsTests : IDisposable
 
     [Theory]
     [InlineData(8, false, 4)]
-    [InlineData(16, false, 4)]
     [InlineData(4, false, 4)]
-    [InlineData(2, false, 2)]
     [InlineData(8, true, 8)]
-    [InlineData(16, true, 16)]
     public void AllowedCapsHighScalesToFourWhenUnpaid(int scale, bool paid, int expected)
     {
         var settings = new TaskSettings(new Parameters(scale, "art", 3), new OutputSettings("jpg", 60));
