@@ -455,9 +455,10 @@ public sealed class API : IDisposable {
    response.EnsureSuccessStatusCode();
    // Other 2xx codes, such as 204 or 206, do not deliver a whole file and are rejected.
    if (response.StatusCode != HttpStatusCode.OK) throw new IOException("结果已到期或下载失败：HTTP " + (int)response.StatusCode);
+   // A file already at the destination makes CreateNew throw before the try, so it is never deleted.
+   var stream = new FileStream(destination, FileMode.CreateNew);
    try {
-    await using var stream = new FileStream(destination, FileMode.CreateNew);
-    await response.Content.CopyToAsync(stream, cancellation);
+    await using (stream) await response.Content.CopyToAsync(stream, cancellation);
    } catch {
     if (File.Exists(destination)) File.Delete(destination);
     throw;

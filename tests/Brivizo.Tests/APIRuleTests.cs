@@ -66,6 +66,9 @@ public sealed class APIRuleTests
             await api.Download("https://files.example/n/5", file);
             Assert.Equal([7, 8, 9], File.ReadAllBytes(file));
             Assert.Equal("https://files.example/n/0", server.Asked[^1]);
+            // A file already at the destination is refused and kept as it was.
+            await Assert.ThrowsAsync<IOException>(() => api.Download("https://files.example/n/0", file));
+            Assert.Equal([7, 8, 9], File.ReadAllBytes(file));
 
             await Assert.ThrowsAsync<IOException>(() => api.Download("https://files.example/n/6", Path.Combine(folder, "six.png")));
             Assert.Equal("https://files.example/n/1", server.Asked[^1]);
