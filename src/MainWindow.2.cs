@@ -549,6 +549,13 @@ public partial class MainWindow : Window
                 ShowToast("未清除缓存。请稍后再试。", NoticeKind.Info,
                     null, "settings");
         }
+        catch (Exception error)
+        {
+            // A failed clear is shown, and the size is measured again in place of "正在清理…"; the
+            // measurement lands after finally has reset clearingCache.
+            Error(error, "settings");
+            if (cacheSizeField != null) _ = MeasureCache(cacheSizeField);
+        }
         finally
         {
             // Reset in finally so a failed clear still releases the gate and lets later renders

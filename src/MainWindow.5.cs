@@ -22,7 +22,7 @@ public partial class MainWindow : Window {
 		["ko"] = new("Segoe UI, Malgun Gothic, Global User Interface")
 	};
 	internal static TextBlock CaptionText(string text, bool centered = true) {
-		var label = Text(text, HistoryBatchSize, false); label.Margin = new(0); label.TextAlignment = centered ? TextAlignment.Center : TextAlignment.Left; label.MaxHeight = 44; return label;
+		var label = Text(text, 12, false); label.Margin = new(0); label.TextAlignment = centered ? TextAlignment.Center : TextAlignment.Left; label.MaxHeight = 44; return label;
 	}
 	void AddPurchaseNote(string message, string color = "MutedText") { var label = Text(message, 13, false); label.TextAlignment = TextAlignment.Center; label.SetResourceReference(TextBlock.ForegroundProperty, color); purchaseSheet.Children.Add(label); }
 	bool CanRefresh(ImageTask t) => !t.Local && t.Active && t.ServerId != null && !retrying.Contains(t.Id);

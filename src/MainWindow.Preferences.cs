@@ -201,7 +201,7 @@ public partial class MainWindow
         // For guests the picker snaps back to the stored region instead of applying the choice.
         // Choosing the current region does nothing. On a change, the library is cleared after the
         // server accepts the region and before the new region is stored.
-        if (account != null) { ComboBox? region = null; region = Pick(new[] { "中国", "美国" }, library.Preferences.US != false ? 1 : 0, value => { if (Guest) { region!.SelectedIndex = library.Preferences.US == true ? 1 : 0; ShowNotice("登录后可用"); return; } if (value == (library.Preferences.US == true ? 1 : 0)) return; _ = Run(1,async t => { await api.Region(value); library.Clear(); library.Preferences.US=value==1; account=account with{US=value==1}; library.Save(); Immediate.Forget(); library.Save(); Sync(); },t=>ComputeCount()); Render(); }, true); region.Width=190; general.Add(SettingRow("服务器区域", region,"region")); }
+        if (account != null) { ComboBox? region = null; region = Pick(new[] { "中国", "美国" }, library.Preferences.US != false ? 1 : 0, value => { if (Guest) { region!.SelectedIndex = library.Preferences.US != false ? 1 : 0; ShowNotice("登录后可用"); return; } if (value == (library.Preferences.US != false ? 1 : 0)) return; _ = Run(1,async t => { await api.Region(value); library.Clear(); library.Preferences.US=value==1; account=account with{US=value==1}; library.Save(); Immediate.Forget(); library.Save(); Sync(); },t=>ComputeCount()); Render(); }, true); region.Width=190; general.Add(SettingRow("服务器区域", region,"region")); }
         Rows(general.ToArray());
         if ((account?.Offline() ?? false) && engine.Supported)
         {
