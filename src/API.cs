@@ -21,7 +21,7 @@ public sealed class API : IDisposable {
   files = new HttpClient(anonymous ?? new HttpClientHandler { UseCookies = false, AllowAutoRedirect = false }) { Timeout = TimeSpan.FromMinutes(5) };
   downloads = new HttpClient(anonymous ?? new HttpClientHandler { UseCookies = false, AllowAutoRedirect = false }, anonymous is null) { Timeout = TimeSpan.FromMinutes(5) };
   auth.DefaultRequestHeaders.Referrer = Base;
-  auth.DefaultRequestHeaders.UserAgent.ParseAdd("BrivizoDesktop/0.2");
+  auth.DefaultRequestHeaders.UserAgent.ParseAdd(AppVersion.UserAgent);
  }
  // The client interface captures URLs as strings. Keep that boundary without
  // weakening the rule that every outbound request is an absolute HTTPS URL.
@@ -42,7 +42,7 @@ public sealed class API : IDisposable {
   if (!Trusted(request.RequestUri!)) throw new InvalidDataException("无效 HTTPS API 地址");
   // The handlers run with UseCookies off, so this header is the only way cookies reach the server.
   // Cookies for any other domain are filtered out even if they are in the container.
-  var cookies = Cookies.GetCookies(request.RequestUri!).Cast<Cookie>().Where(c => TrustedHosts.Contains(c.Domain.TrimStart('.'), StringComparer.OrdinalIgnoreCase)).Select(c => $"{c.Name}={c.Value}");
+  var cookies = Cookies.GetCookies(request.RequestUri!).Where(c => TrustedHosts.Contains(c.Domain.TrimStart('.'), StringComparer.OrdinalIgnoreCase)).Select(c => $"{c.Name}={c.Value}");
   var header = string.Join("; ", cookies);
   if (header != "") request.Headers.TryAddWithoutValidation("Cookie", header);
  }
@@ -132,9 +132,7 @@ public sealed class API : IDisposable {
   if (!replaySafe) return (await Mutate(path, fields, post, expectedUsername)).Result;
   // A task can commit before a provisional or empty availability failure.
   // Submission therefore has one primary origin and no silent replay path.
-  var sent = await SafeRequest(path, fields, post);
-  var endpoint = sent.Endpoint;
-  var result = sent.Result;
+  var (endpoint, result) = await SafeRequest(path, fields, post);
   return await CheckedResponse(result, endpoint);
  }
  async Task<JsonElement> CheckedResponse(JsonElement result, Uri endpoint) {
@@ -267,22 +265,22 @@ public sealed class API : IDisposable {
    if (string.IsNullOrWhiteSpace(header)) continue;
    // The attributes after the first segment are split into name/value pairs. Segments without '='
    // (Secure, HttpOnly) are dropped.
-   var explicitDomain = header.Split(';').Skip(1).Select(part => part.Split('=', 2)).Where(part => part.Length == 2).ToArray();
-   var attributed = explicitDomain.FirstOrDefault(part => part[0].Trim().Equals("Domain", StringComparison.OrdinalIgnoreCase));
+   var attributes = header.Split(';').Skip(1).Select(part => part.Split('=', 2)).Where(part => part.Length == 2).ToArray();
+   var domain = attributes.FirstOrDefault(part => part[0].Trim().Equals("Domain", StringComparison.OrdinalIgnoreCase));
    // A Domain attribute naming any host other than the responder, after trimming a leading dot,
    // discards the whole header. This stops one trusted origin from setting cookies for the other.
-   if (attributed is not null && !attributed[1].Trim().TrimStart('.').Equals(origin.Host, StringComparison.OrdinalIgnoreCase)) continue;
+   if (domain is not null && !domain[1].Trim().TrimStart('.').Equals(origin.Host, StringComparison.OrdinalIgnoreCase)) continue;
    var parser = new CookieContainer();
    try { parser.SetCookies(origin, header); } catch (CookieException) { continue; }
-   var parsed = parser.GetAllCookies().Cast<Cookie>().Where(c => c.Domain.TrimStart('.').Equals(origin.Host, StringComparison.OrdinalIgnoreCase)).ToList();
+   var parsed = parser.GetAllCookies().Where(c => c.Domain.TrimStart('.').Equals(origin.Host, StringComparison.OrdinalIgnoreCase)).ToList();
    foreach (var cookie in parsed) StoreCookie(cookie);
    // Preserve PHP's ordinary host-only session lifetime, but do not let one
    // degraded origin fan an apparently authenticated cookie to another.
-   if (header.TrimStart().StartsWith("brivizo_sid=", StringComparison.Ordinal) && !parsed.Any(c => c.Name == SessionCookie)) {
+   if (header.TrimStart().StartsWith(SessionCookie + "=", StringComparison.Ordinal) && !parsed.Any(c => c.Name == SessionCookie)) {
     // Without a Path attribute, the default is the request path's directory. "/api/sign_upload"
     // gives "/api", and "/user" gives "/" because the index is raised to at least 1.
-    var path = (explicitDomain.FirstOrDefault(part => part[0].Trim().Equals("Path", StringComparison.OrdinalIgnoreCase))?[1].Trim()) ?? origin.AbsolutePath[..Math.Max(1, origin.AbsolutePath.LastIndexOf('/'))];
-    foreach (Cookie stored in Cookies.GetAllCookies().Cast<Cookie>().Where(c => c.Name == SessionCookie && c.Path == path).ToArray()) { stored.Expired = true; Cookies.Add(stored); }
+    var path = (attributes.FirstOrDefault(part => part[0].Trim().Equals("Path", StringComparison.OrdinalIgnoreCase))?[1].Trim()) ?? origin.AbsolutePath[..Math.Max(1, origin.AbsolutePath.LastIndexOf('/'))];
+    foreach (Cookie stored in Cookies.GetAllCookies().Where(c => c.Name == SessionCookie && c.Path == path).ToArray()) { stored.Expired = true; Cookies.Add(stored); }
    }
   }
  }
@@ -291,7 +289,7 @@ public sealed class API : IDisposable {
  /// Export always records Secure as true. HttpOnly takes the record's default of true because it is
  /// not passed.
  /// </summary>
- public string ExportCookies() => JsonSerializer.Serialize(Cookies.GetAllCookies().Cast<Cookie>().Where(c => TrustedHosts.Contains(c.Domain.TrimStart('.'), StringComparer.OrdinalIgnoreCase)).Select(c => new SavedCookie(c.Name, c.Value, c.Domain, c.Path, c.Expires, true)));
+ public string ExportCookies() => JsonSerializer.Serialize(Cookies.GetAllCookies().Where(c => TrustedHosts.Contains(c.Domain.TrimStart('.'), StringComparer.OrdinalIgnoreCase)).Select(c => new SavedCookie(c.Name, c.Value, c.Domain, c.Path, c.Expires, true)));
  public void RestoreCookies(string data) {
   // Restored cookies go through StoreCookie, so a saved session cookie is copied to both trusted
   // hosts again.
@@ -314,10 +312,10 @@ public sealed class API : IDisposable {
  // The live page serializes the moment as 'Y-m-d H:i:s' in the server's
  // UTC+8 timezone; other formats are parsed as given.
  static bool TryDate(string? text, out DateTimeOffset date) {
-  if (DateTimeOffset.TryParseExact(text, "yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var product)) {
+  if (DateTimeOffset.TryParseExact(text, "yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var serverTime)) {
    // The parsed clock time is kept and the offset is fixed at +08:00. For example, 10:00:00 means
    // 02:00 UTC.
-   date = new(product.DateTime, TimeSpan.FromHours(8));
+   date = new(serverTime.DateTime, TimeSpan.FromHours(8));
    return true;
   }
   return DateTimeOffset.TryParse(text, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out date);
@@ -360,9 +358,9 @@ public sealed class API : IDisposable {
     // any style other than "art" becomes "photo".
     tasks.Add(new() { Id = "server-" + fid, ServerId = fid, Name = Text(log, "file_name"), Source = input!.ToString(), Width = Num(log, "file_width"), Height = Num(log, "file_height"), Bytes = Num(log, "files_size"), Parameters = new(1 << Math.Clamp(Num(log, "x2"), 1, 4), style, Math.Clamp(Num(log, "noise"), -1, 3)), Created = TryDate(TextOf(l[2]), out var when) ? when : DateTimeOffset.Now, State = State(TextOf(l[3])), Local = false, InHome = false, RemoteResult = resultText == "" ? null : resultText, RemoteResultBytes = resultText == "" || l.GetArrayLength() <= 5 ? null : ResultBytes(l[5]) });
    }
-  var nextCursor = j.TryGetProperty("has_next", out var flag) && flag.ValueKind == JsonValueKind.True;
-  var nextTime = nextCursor ? Text(j, "next_cursor_time") : null;
-  var nextId = nextCursor ? Text(j, "next_cursor_fid") : null;
+  var hasNext = j.TryGetProperty("has_next", out var flag) && flag.ValueKind == JsonValueKind.True;
+  var nextTime = hasNext ? Text(j, "next_cursor_time") : null;
+  var nextId = hasNext ? Text(j, "next_cursor_fid") : null;
   // A cursor is returned only when both the time and the fid are present. Otherwise paging stops.
   if (string.IsNullOrEmpty(nextTime) || string.IsNullOrEmpty(nextId)) { nextTime = nextId = null; }
   return new(account, tasks, nextTime, nextId);
@@ -401,11 +399,11 @@ public sealed class API : IDisposable {
   var fid = Text(j, "info"); if (fid == "") throw new IOException("任务响应缺少编号，请核对网页记录");
   // The preflight's plan state decides the divisor. Only when that state is unknown do the
   // requested scale or the cached state decide.
-  var pages = onlinePlanActive ?? (highScale || cachedPlanActive) ? 5 : 1;
-  // The divisor uses integer division. A "time" of 600 gives 1 + 120 = 121 minutes with 5 pages,
+  var divisor = onlinePlanActive ?? (highScale || cachedPlanActive) ? 5 : 1;
+  // The divisor uses integer division. A "time" of 600 gives 1 + 120 = 121 minutes with a divisor of 5,
   // or 601 with 1. NumberStyles.None rejects signs and whitespace.
-  var page = int.TryParse(Text(j, "time"), System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out var seconds) ? DateTimeOffset.UtcNow.AddMinutes(1 + seconds / pages) : (DateTimeOffset?)null;
-  return new(fid, page);
+  var estimatedReadyAt = int.TryParse(Text(j, "time"), System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out var seconds) ? DateTimeOffset.UtcNow.AddMinutes(1 + seconds / divisor) : (DateTimeOffset?)null;
+  return new(fid, estimatedReadyAt);
  }
  public async Task<Dictionary<string, RemoteState>> Poll(string[] ids) {
   var j = await Request("free", new() { ["fids"] = JsonSerializer.Serialize(ids), ["refresh"] = "1" });
@@ -454,7 +452,7 @@ public sealed class API : IDisposable {
    }
    response.EnsureSuccessStatusCode();
    // Other 2xx codes, such as 204 or 206, do not deliver a whole file and are rejected.
-   if (response.StatusCode != HttpStatusCode.OK) throw new IOException("结果已到期或下载失败：HTTP " + (int)response.StatusCode);
+   if (response.StatusCode != HttpStatusCode.OK) throw new IOException("结果已到期或下载失败：HTTP " + status);
    // A file already at the destination makes CreateNew throw before the try, so it is never deleted.
    var stream = new FileStream(destination, FileMode.CreateNew);
    try {
@@ -524,6 +522,6 @@ public sealed class API : IDisposable {
  /// A cookie with Expires of DateTime.MinValue is a session cookie and is kept. Expired cookies and
  /// past-dated ones are never handed to the browser.
  /// </summary>
- public List<SavedCookie> BrowserCookies() => Cookies.GetAllCookies().Cast<Cookie>().Where(c => TrustedHosts.Contains(c.Domain.TrimStart('.')) && !c.Expired && (c.Expires == DateTime.MinValue || c.Expires > DateTime.Now)).Select(c => new SavedCookie(c.Name, c.Value, c.Domain.TrimStart('.'), c.Path, c.Expires, true)).ToList();
+ public List<SavedCookie> BrowserCookies() => Cookies.GetAllCookies().Where(c => TrustedHosts.Contains(c.Domain.TrimStart('.')) && !c.Expired && (c.Expires == DateTime.MinValue || c.Expires > DateTime.Now)).Select(c => new SavedCookie(c.Name, c.Value, c.Domain.TrimStart('.'), c.Path, c.Expires, true)).ToList();
  public void Dispose() { auth.Dispose(); downloads.Dispose(); files.Dispose(); }
 }

@@ -32,7 +32,7 @@ public class Library
         }
     }
 
-    [JsonIgnore] public IEnumerable<ImageTask> History => Tasks.Where(t => !t.Hidden && t.State != 0).OrderByDescending(t => t.Created);
+    [JsonIgnore] public IEnumerable<ImageTask> History => Tasks.Where(t => !t.Hidden && t.State != TaskState.Ready).OrderByDescending(t => t.Created);
     [JsonIgnore] public OutputSettings DefaultOutputSettings => Preferences.LastOutput ?? new OutputSettings(Preferences.Format, Preferences.Quality, false);
 
     public OutputSettings OutputFor(ImageTask task) => task.Output ?? DefaultOutputSettings;

@@ -23,33 +23,33 @@ public record PriceCatalog(List<PricePlan> Plans) {
 		try {
 			// The zh and en blocks are both required even when another language is shown, because
 			// the yuan price comes from zh and the dollar price from en.
-			JsonElement root = json.GetProperty("lng_dict"), defaults = root.GetProperty("price_compare");
-			JsonElement chinese = defaults.GetProperty("zh"), english = defaults.GetProperty("en");
-			string tongue = language ?? Localization.Current;
+			JsonElement root = json.GetProperty("lng_dict"), comparison = root.GetProperty("price_compare");
+			JsonElement chinese = comparison.GetProperty("zh"), english = comparison.GetProperty("en");
+			string languageCode = language ?? Localization.Current;
 			// A language code without its own block falls back to English.
-			JsonElement preferred = defaults.TryGetProperty(tongue, out JsonElement current)
+			JsonElement preferred = comparison.TryGetProperty(languageCode, out JsonElement current)
 				? current : english;
 			List<string> labels = preferred.GetProperty("features").EnumerateArray()
 				.Select(x => x.GetString()!).ToList();
-			List<JsonElement> plans = chinese.GetProperty("plans").EnumerateArray().ToList(),
-				defaultPlans = english.GetProperty("plans").EnumerateArray().ToList(),
+			List<JsonElement> chinesePlans = chinese.GetProperty("plans").EnumerateArray().ToList(),
+				englishPlans = english.GetProperty("plans").EnumerateArray().ToList(),
 				currentPlans = preferred.GetProperty("plans").EnumerateArray().ToList();
 			// Every block must have nine features and four plans, so the fixed indexes below stay
 			// in range.
 			if (labels.Count != 9 || labels.Any(string.IsNullOrWhiteSpace) ||
-				plans.Count != 4 || defaultPlans.Count != 4 || currentPlans.Count != 4)
+				chinesePlans.Count != 4 || englishPlans.Count != 4 || currentPlans.Count != 4)
 				throw new InvalidDataException("套餐比较信息不完整");
 			List<PricePlan> paid = new();
 			string[] keys = { "basic", "std", "pro" };
 			for (int i = 0; i < keys.Length; i++) {
 				// Plan 0 is the free tier, so paid plans 1 to 3 become basic, std and pro.
-				JsonElement defaultPlan = plans[i + 1], localized = defaultPlans[i + 1];
-				string chineseTitle = defaultPlan.GetProperty("title").GetString()!,
-					englishTitle = localized.GetProperty("title").GetString()!;
+				JsonElement chinesePlan = chinesePlans[i + 1], englishPlan = englishPlans[i + 1];
+				string chineseTitle = chinesePlan.GetProperty("title").GetString()!,
+					englishTitle = englishPlan.GetProperty("title").GetString()!;
 				JsonElement currentPlan = currentPlans[i + 1];
 				string currentTitle = currentPlan.GetProperty("title").GetString()!;
 				List<JsonElement> cells = currentPlan.GetProperty("cells").EnumerateArray().ToList();
-				if (cells.Count != 9 || localized.GetProperty("cells").GetArrayLength() != 9)
+				if (cells.Count != 9 || englishPlan.GetProperty("cells").GetArrayLength() != 9)
 					throw new InvalidDataException("套餐比较信息不完整");
 				List<string> values = cells.Select((v, n) => {
 					// Cell 6 is labelled 本机离线放大 instead of 离线任务.
