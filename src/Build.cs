@@ -79,14 +79,14 @@ static class SupportReport
             output.AppendLine($"Data drive {drive.Name} available: {drive.AvailableFreeSpace / 1048576:N0}");
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
-        var families = Array.Empty<string>();
-        try { families = Directory.EnumerateDirectories(root, "*", flat).Where(directory => File.Exists(Path.Combine(directory, "library.json"))).ToArray(); }
+        var libraries = Array.Empty<string>();
+        try { libraries = Directory.EnumerateDirectories(root, "*", flat).Where(directory => File.Exists(Path.Combine(directory, "library.json"))).ToArray(); }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
         (string Label, long Bytes)[] rows =
         [
-            ("Converted imports", size(Path.Combine(root, "imports"), recursive) + families.Sum(directory => size(Path.Combine(directory, "imports"), recursive))),
-            ("Cached results", families.Sum(directory => size(Path.Combine(directory, "results"), recursive))),
-            ("Previews", families.Sum(directory => size(Path.Combine(directory, "thumbnails"), recursive))),
+            ("Converted imports", size(Path.Combine(root, "imports"), recursive) + libraries.Sum(directory => size(Path.Combine(directory, "imports"), recursive))),
+            ("Cached results", libraries.Sum(directory => size(Path.Combine(directory, "results"), recursive))),
+            ("Previews", libraries.Sum(directory => size(Path.Combine(directory, "thumbnails"), recursive))),
             ("Offline engine", size(Path.Combine(root, "Engine"), recursive)),
             ("App scratch", size(Path.Combine(root, "Scratch"), recursive))
         ];
@@ -174,9 +174,6 @@ public record TaskSettings(Parameters Parameters, OutputSettings Output)
 
 public sealed class ThumbnailCache(string directory, Func<Uri, Task<byte[]>> download, Func<byte[], byte[]> preview)
 {
-    string directory = directory;
-    Func<Uri, Task<byte[]>> download = download;
-    Func<byte[], byte[]> preview = preview;
     readonly System.Collections.Concurrent.ConcurrentDictionary<string, Lazy<Task<byte[]>>> pending = new();
     readonly Dictionary<string, byte[]> memory = new();
     readonly SemaphoreSlim slots = new(4), disk = new(1);

@@ -46,10 +46,10 @@ public static class CredentialStore
         try
         {
             Marshal.Copy(bytes, 0, input.Data, bytes.Length);
-            bool changed = encrypt
+            bool succeeded = encrypt
                 ? CryptProtectData(ref input, "Brivizo session", 0, 0, 0, CryptProtectUiForbidden, out var output)
                 : CryptUnprotectData(ref input, 0, 0, 0, 0, CryptProtectUiForbidden, out output);
-            if (!changed) throw new Win32Exception(Marshal.GetLastWin32Error());
+            if (!succeeded) throw new Win32Exception(Marshal.GetLastWin32Error());
             try
             {
                 byte[] result = new byte[output.Length];

@@ -38,8 +38,8 @@ public static class EnginePlan
         // Photo passes use the noise level as the model name; art passes pick their model by the
         // pass scale.
         return passes.Select(scale => parameters.Style == "photo"
-            ? new EnginePass("waifu2x-ncnn-vulkan.exe", scale, parameters.Noise.ToString(), "models-upconv_7_photo")
-            : new EnginePass("realesrgan-ncnn-vulkan.exe", scale, scale == 2 ? "realesr-animevideov3" : "realesrgan-x4plus-anime", "models"))
+            ? new EnginePass(PhotoBackend, scale, parameters.Noise.ToString(), "models-upconv_7_photo")
+            : new EnginePass(ArtBackend, scale, scale == 2 ? "realesr-animevideov3" : "realesrgan-x4plus-anime", "models"))
             .ToArray();
     }
 
@@ -55,7 +55,7 @@ public static class EnginePlan
         };
         // Both output streams are redirected, so the caller has to drain them or the process can
         // stall on a full pipe.
-        var value = new ProcessStartInfo(Path.Combine(directory, executable))
+        var info = new ProcessStartInfo(Path.Combine(directory, executable))
         {
             WorkingDirectory = directory, UseShellExecute = false, CreateNoWindow = true,
             RedirectStandardError = true, RedirectStandardOutput = true
@@ -63,7 +63,7 @@ public static class EnginePlan
         // ArgumentList quotes each value, so paths with spaces reach the engine intact.
         foreach (string argument in new[] { "-i", input, "-o", output, "-s", pass.Scale.ToString(), "-n", pass.Model,
             "-m", Path.Combine(directory, pass.ModelDirectory), "-t", tile.ToString(), "-j", "1:1:1" })
-            value.ArgumentList.Add(argument);
-        return value;
+            info.ArgumentList.Add(argument);
+        return info;
     }
 }

@@ -39,8 +39,8 @@ public sealed class LocalEngine
     /// exist.
     /// </summary>
     public bool Available => !File.Exists(Path.Combine(directory, ".installing")) && Complete;
-    public bool Complete => File.Exists(Path.Combine(directory, "brivizo-engine-photo.exe")) &&
-        File.Exists(Path.Combine(directory, "brivizo-engine-art.exe")) &&
+    public bool Complete => File.Exists(Path.Combine(directory, EnginePlan.PhotoExecutable)) &&
+        File.Exists(Path.Combine(directory, EnginePlan.ArtExecutable)) &&
         new[] { "vcomp140.dll", "models/realesr-animevideov3-x2.bin", "models/realesr-animevideov3-x2.param",
             "models/realesrgan-x4plus-anime.bin", "models/realesrgan-x4plus-anime.param" }
             .All(f => File.Exists(Path.Combine(directory, f))) &&

@@ -15,9 +15,9 @@ static class Program {
 			if (args.ExceptionObject is Exception error) ReportFailure(error);
 		};
 		try {
-			string userCache = Path.Combine(
+			string dataRoot = Path.Combine(
 				Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Brivizo");
-			using WorkingFiles jobFiles = WorkingFiles.Begin(userCache);
+			using WorkingFiles jobFiles = WorkingFiles.Begin(dataRoot);
 			var app = new App();
 			app.DispatcherUnhandledException += (_, args) => {
 				// Marking it handled swaps the default crash for a logged report and exit code 1.
