@@ -16,24 +16,24 @@ public static class ImageFiles
 	private static BitmapSource ReadBitmap(string file)
 	{
 		using FileStream stream = File.OpenRead(file);
-		BitmapSource value = BitmapDecoder.Create(stream, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad).Frames[0];
+		BitmapSource bitmap = BitmapDecoder.Create(stream, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad).Frames[0];
 		// 1 means no transform; any value outside 2 to 8, or a missing or unreadable tag, also
 		// leaves the image as decoded.
-		int degrees = 1;
+		int orientation = 1;
 		try
 		{
 			// Some decoders do not support metadata queries and throw NotSupportedException; the
 			// image is then used unrotated.
-			if (value is BitmapFrame { Metadata: BitmapMetadata metadata } && metadata.ContainsQuery("/app1/ifd/{ushort=274}"))
+			if (bitmap is BitmapFrame { Metadata: BitmapMetadata metadata } && metadata.ContainsQuery("/app1/ifd/{ushort=274}"))
 			{
-				degrees = Convert.ToInt32(metadata.GetQuery("/app1/ifd/{ushort=274}"));
+				orientation = Convert.ToInt32(metadata.GetQuery("/app1/ifd/{ushort=274}"));
 			}
 		}
 		catch (NotSupportedException)
 		{
 		}
 		TransformGroup transformGroup = new TransformGroup();
-		switch (degrees)
+		switch (orientation)
 		{
 		// Transform group children apply in order, so the mirror runs before the rotation in cases
 		// 5 and 7.
@@ -63,11 +63,11 @@ public static class ImageFiles
 		}
 		if (transformGroup.Children.Count > 0)
 		{
-			value = new TransformedBitmap(value, transformGroup);
+			bitmap = new TransformedBitmap(bitmap, transformGroup);
 		}
 		// Frozen so the bitmap can be used from a thread other than the one that decoded it.
-		value.Freeze();
-		return value;
+		bitmap.Freeze();
+		return bitmap;
 	}
 
 	/// <summary>
@@ -83,7 +83,7 @@ public static class ImageFiles
 		{
 			return "webp";
 		}
-		if (length >= 8 && ((ReadOnlySpan<byte>)buffer[..8]).SequenceEqual(new byte[8] { 137, 80, 78, 71, 13, 10, 26, 10 }))
+		if (length >= 8 && buffer[..8].SequenceEqual(new byte[8] { 137, 80, 78, 71, 13, 10, 26, 10 }))
 		{
 			return "png";
 		}
@@ -101,13 +101,13 @@ public static class ImageFiles
 	private static void VerifyDownloadedResult(string source, string format)
 	{
 		using FileStream fileStream = File.OpenRead(source);
-		Span<byte> span = stackalloc byte[12];
-		bool flag = false;
+		Span<byte> buffer = stackalloc byte[12];
+		bool valid = false;
 		if (format == "png" && fileStream.Length >= 20)
 		{
 			fileStream.Seek(-12L, SeekOrigin.End);
-			fileStream.ReadExactly(span);
-			flag = ((ReadOnlySpan<byte>)span).SequenceEqual(new byte[12]
+			fileStream.ReadExactly(buffer);
+			valid = buffer.SequenceEqual(new byte[12]
 			{
 				0, 0, 0, 0, 73, 69, 78, 68, 174, 66,
 				96, 130
@@ -116,19 +116,19 @@ public static class ImageFiles
 		else if (format == "jpg" && fileStream.Length >= 4)
 		{
 			fileStream.Seek(-2L, SeekOrigin.End);
-			fileStream.ReadExactly(span[..2]);
-			flag = span[0] == byte.MaxValue && span[1] == 217;
+			fileStream.ReadExactly(buffer[..2]);
+			valid = buffer[0] == byte.MaxValue && buffer[1] == 217;
 		}
 		else if (format == "webp" && fileStream.Length >= 20)
 		{
 			fileStream.Position = 4L;
-			fileStream.ReadExactly(span[..4]);
-			uint num = BinaryPrimitives.ReadUInt32LittleEndian(span[..4]);
+			fileStream.ReadExactly(buffer[..4]);
+			uint riffSize = BinaryPrimitives.ReadUInt32LittleEndian(buffer[..4]);
 			// The size field at offset 4 excludes its first 8 bytes: a value of 1000 needs a file
 			// of at least 1008 bytes.
-			flag = num >= 12 && (long)num + 8 <= fileStream.Length;
+			valid = riffSize >= 12 && (long)riffSize + 8 <= fileStream.Length;
 		}
-		if (!flag)
+		if (!valid)
 		{
 			throw new InvalidDataException("结果已到期或下载失败");
 		}
@@ -144,22 +144,22 @@ public static class ImageFiles
 		{
 			return ReadBitmap(file);
 		}
-		string text = exportWorkspace ?? WorkingFiles.NewDirectory();
-		string text2 = Path.Combine(text, Guid.NewGuid() + ".png");
+		string workspace = exportWorkspace ?? WorkingFiles.NewDirectory();
+		string png = Path.Combine(workspace, Guid.NewGuid() + ".png");
 		try
 		{
-			WebPTools.Run("dwebp", "-quiet", file, "-o", text2);
-			return ReadBitmap(text2);
+			WebPTools.Run("dwebp", "-quiet", file, "-o", png);
+			return ReadBitmap(png);
 		}
 		finally
 		{
 			if (exportWorkspace == null)
 			{
-				WorkingFiles.RemoveDirectory(text);
+				WorkingFiles.RemoveDirectory(workspace);
 			}
-			else if (File.Exists(text2))
+			else if (File.Exists(png))
 			{
-				File.Delete(text2);
+				File.Delete(png);
 			}
 		}
 	}
@@ -170,12 +170,12 @@ public static class ImageFiles
 	/// </summary>
 	public static string Unique(string proposed)
 	{
-		string text = proposed;
-		for (int i = 1; File.Exists(text); i++)
+		string candidate = proposed;
+		for (int i = 1; File.Exists(candidate); i++)
 		{
-			text = Path.Combine(Path.GetDirectoryName(proposed)!, Path.GetFileNameWithoutExtension(proposed) + $" ({i})" + Path.GetExtension(proposed));
+			candidate = Path.Combine(Path.GetDirectoryName(proposed)!, Path.GetFileNameWithoutExtension(proposed) + $" ({i})" + Path.GetExtension(proposed));
 		}
-		return text;
+		return candidate;
 	}
 
 	public static void Encode(BitmapSource image, string destination, string format, int quality, bool dpi300 = false)
@@ -184,29 +184,29 @@ public static class ImageFiles
 		double dpiY = (dpi300 ? 300.0 : image.DpiY);
 		if (format == "webp")
 		{
-			if (image.PixelWidth > 16383 || image.PixelHeight > 16383)
+			if (image.PixelWidth > OutputLimits.WebPMaxDimension || image.PixelHeight > OutputLimits.WebPMaxDimension)
 			{
 				throw new InvalidDataException("WebP 最大支持 16383 像素，请选择 PNG 或 JPG");
 			}
 			// Both temporaries sit beside the destination, and the final move fails if the
 			// destination already exists.
-			string text = Path.Combine(Path.GetDirectoryName(destination)!, Guid.NewGuid() + ".png");
-			string text2 = Path.Combine(Path.GetDirectoryName(destination)!, Guid.NewGuid() + ".webp");
+			string png = Path.Combine(Path.GetDirectoryName(destination)!, Guid.NewGuid() + ".png");
+			string webp = Path.Combine(Path.GetDirectoryName(destination)!, Guid.NewGuid() + ".webp");
 			try
 			{
-				Encode(image, text, "png", 100, dpi300);
-				WebPTools.Encode(text, text2, quality, dpiX, dpiY);
-				File.Move(text2, destination);
+				Encode(image, png, "png", 100, dpi300);
+				WebPTools.Encode(png, webp, quality, dpiX, dpiY);
+				File.Move(webp, destination);
 			}
 			finally
 			{
-				if (File.Exists(text))
+				if (File.Exists(png))
 				{
-					File.Delete(text);
+					File.Delete(png);
 				}
-				if (File.Exists(text2))
+				if (File.Exists(webp))
 				{
-					File.Delete(text2);
+					File.Delete(webp);
 				}
 			}
 			return;
@@ -243,27 +243,27 @@ public static class ImageFiles
 		}
 		// Stride rounds bits up to whole bytes: width 1001 at 24 bpp gives (24024 + 7) / 8 = 3003.
 		// Checked arithmetic throws on very large images.
-		int num = checked(image.PixelWidth * image.Format.BitsPerPixel + 7) / 8;
-		byte[] array = new byte[checked(num * image.PixelHeight)];
-		image.CopyPixels(array, num, 0);
+		int stride = checked(image.PixelWidth * image.Format.BitsPerPixel + 7) / 8;
+		byte[] pixels = new byte[checked(stride * image.PixelHeight)];
+		image.CopyPixels(pixels, stride, 0);
 		// Rebuilt so the encoder writes the chosen DPI instead of the 96 from rendering.
-		image = BitmapSource.Create(image.PixelWidth, image.PixelHeight, dpiX, dpiY, image.Format, image.Palette, array, num);
+		image = BitmapSource.Create(image.PixelWidth, image.PixelHeight, dpiX, dpiY, image.Format, image.Palette, pixels, stride);
 		image.Freeze();
 		bitmapEncoder.Frames.Add(BitmapFrame.Create(image));
-		string text3 = Path.Combine(Path.GetDirectoryName(destination)!, Guid.NewGuid() + ".tmp");
+		string temporary = Path.Combine(Path.GetDirectoryName(destination)!, Guid.NewGuid() + ".tmp");
 		try
 		{
-			using (FileStream stream = new FileStream(text3, FileMode.CreateNew))
+			using (FileStream stream = new FileStream(temporary, FileMode.CreateNew))
 			{
 				bitmapEncoder.Save(stream);
 			}
-			File.Move(text3, destination);
+			File.Move(temporary, destination);
 		}
 		finally
 		{
-			if (File.Exists(text3))
+			if (File.Exists(temporary))
 			{
-				File.Delete(text3);
+				File.Delete(temporary);
 			}
 		}
 	}
@@ -292,12 +292,12 @@ public static class ImageFiles
 		output.Validate();
 		// The staging name takes the target extension, which CommitResult later reads back to
 		// choose the final one.
-		string fileExtension = ((output.Format == "original") ? ResultFormat(source) : output.Format);
+		string format = ((output.Format == "original") ? ResultFormat(source) : output.Format);
 		if (consumeDownload)
 		{
-			VerifyDownloadedResult(source, (output.Format == "original") ? fileExtension : ResultFormat(source));
+			VerifyDownloadedResult(source, (output.Format == "original") ? format : ResultFormat(source));
 		}
-		string staging = Path.Combine(Path.GetDirectoryName(proposed)!, Guid.NewGuid() + "." + fileExtension);
+		string staging = Path.Combine(Path.GetDirectoryName(proposed)!, Guid.NewGuid() + "." + format);
 		try
 		{
 			// Only an unchanged original with no DPI change is moved, which consumes the download;
@@ -308,7 +308,7 @@ public static class ImageFiles
 			}
 			else
 			{
-				WriteResult(source, staging, output, fileExtension);
+				WriteResult(source, staging, output, format);
 			}
 			return staging;
 		}
@@ -324,13 +324,13 @@ public static class ImageFiles
 
 	public static string ResultDestination(string proposed, string format)
 	{
-		string text = Path.GetExtension(proposed).TrimStart('.');
-		string text2 = format.TrimStart('.');
+		string extension = Path.GetExtension(proposed).TrimStart('.');
+		string targetExtension = format.TrimStart('.');
 		// Case-insensitive, and two JPEG spellings count as equal, so "a.jpeg" stays while "a.png"
 		// with webp becomes "a.webp".
-		if (!text.Equals(text2, StringComparison.OrdinalIgnoreCase) && (!RasterConversion.IsJpegExtension(text) || !RasterConversion.IsJpegExtension(text2)))
+		if (!extension.Equals(targetExtension, StringComparison.OrdinalIgnoreCase) && (!RasterConversion.IsJpegExtension(extension) || !RasterConversion.IsJpegExtension(targetExtension)))
 		{
-			return Path.ChangeExtension(proposed, text2);
+			return Path.ChangeExtension(proposed, targetExtension);
 		}
 		return proposed;
 	}
@@ -357,43 +357,41 @@ public static class ImageFiles
 		}
 		if (output.Format == "original" && format == "webp")
 		{
-			string text = Path.Combine(Path.GetDirectoryName(destination)!, Guid.NewGuid() + ".webp");
+			string staging = Path.Combine(Path.GetDirectoryName(destination)!, Guid.NewGuid() + ".webp");
 			try
 			{
-				WebPTools.SetDensity(300.0, 300.0, source, text);
-				File.Move(text, destination);
+				WebPTools.SetDensity(300.0, 300.0, source, staging);
+				File.Move(staging, destination);
 				return destination;
 			}
 			finally
 			{
-				if (File.Exists(text))
+				if (File.Exists(staging))
 				{
-					File.Delete(text);
+					File.Delete(staging);
 				}
 			}
 		}
 
 		if (output.Format == "original")
 		{
-			string text2 = Path.Combine(Path.GetDirectoryName(destination)!, Guid.NewGuid() + ".tmp");
+			string staging = Path.Combine(Path.GetDirectoryName(destination)!, Guid.NewGuid() + ".tmp");
 			try
 			{
-				File.WriteAllBytes(text2, OriginalDensity.With300Dpi(File.ReadAllBytes(source), format));
-				File.Move(text2, destination);
+				File.WriteAllBytes(staging, OriginalDensity.With300Dpi(File.ReadAllBytes(source), format));
+				File.Move(staging, destination);
 				return destination;
 			}
 			finally
 			{
-				if (File.Exists(text2))
+				if (File.Exists(staging))
 				{
-					File.Delete(text2);
+					File.Delete(staging);
 				}
 			}
 		}
 
-		(int width, int height, string) tuple = RasterConversion.Inspect(source);
-		int width = tuple.width;
-		int height = tuple.height;
+		var (width, height, _) = RasterConversion.Inspect(source);
 		if (format == "webp" && OutputLimits.ExceedsWebP(width, height))
 		{
 			throw new InvalidDataException(OutputLimits.WebPMessage());
@@ -410,8 +408,8 @@ public static class ImageFiles
 
 	public static string Save(string source, string proposed, string format, int quality)
 	{
-		string text = Unique(Path.ChangeExtension(proposed, format));
-		Encode(Read(source), text, format, quality);
-		return text;
+		string destination = Unique(Path.ChangeExtension(proposed, format));
+		Encode(Read(source), destination, format, quality);
+		return destination;
 	}
 }

@@ -118,7 +118,7 @@ namespace Brivizo
             if (input.Length < 4 || input[0] != 0xff || input[1] != 0xd8) throw new InvalidDataException("JPEG 数据无效");
             using var output = new MemoryStream();
             output.Write(input, 0, 2);
-            var foundAdobe = false;
+            var foundJfif = false;
             var foundExif = false;
             for (var offset = 2; offset < input.Length;)
             {
@@ -132,7 +132,7 @@ namespace Brivizo
                 // Everything from here on, including entropy-coded data, is copied as is.
                 if (marker == 0xda || marker == 0xd9)
                 {
-                    if (!foundAdobe) WriteSegment(output, 0xe0, new byte[] { 0x4a, 0x46, 0x49, 0x46, 0, 1, 2, 1, 1, 0x2c, 1, 0x2c, 0, 0 });
+                    if (!foundJfif) WriteSegment(output, 0xe0, new byte[] { 0x4a, 0x46, 0x49, 0x46, 0, 1, 2, 1, 1, 0x2c, 1, 0x2c, 0, 0 });
                     if (!foundExif) WriteSegment(output, 0xe1, WebPTools.ExifDensity(300d, 300d));
                     output.Write(input, markerStart, input.Length - markerStart);
                     return output.ToArray();
@@ -156,7 +156,7 @@ namespace Brivizo
                     payload[7] = 1;
                     payload[8] = payload[10] = 1;
                     payload[9] = payload[11] = 0x2c;
-                    foundAdobe = true;
+                    foundJfif = true;
                 }
                 if (marker == 0xe1 && payload.Length >= 14 && Encoding.ASCII.GetString(payload, 0, 6) == "Exif\0\0")
                 {

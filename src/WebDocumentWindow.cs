@@ -44,13 +44,12 @@ public sealed class WebDocumentWindow : Window
       Margin = new Thickness(8, 0, 0, 0),
       VerticalAlignment = VerticalAlignment.Center
     });
-    Button pdfButton = new() { Content = content, IsEnabled = false, MinWidth = 112, Height = 32 };
-    download = pdfButton;
-    pdfButton.Margin = new Thickness(0, 0, 14, 0);
-    pdfButton.VerticalAlignment = VerticalAlignment.Center;
+    download = new() { Content = content, IsEnabled = false, MinWidth = 112, Height = 32 };
+    download.Margin = new Thickness(0, 0, 14, 0);
+    download.VerticalAlignment = VerticalAlignment.Center;
     // The button and the page's own print request both go through SavePDF, which guards against
     // overlap.
-    pdfButton.Click += (_, _) => SavePDF();
+    download.Click += (_, _) => SavePDF();
     AutomationProperties.SetName(download, L.T("下载 PDF"));
     DockPanel.SetDock(download, Dock.Right);
     bar.Children.Add(download);

@@ -113,7 +113,7 @@ private static string DirectoryPath => Path.Combine(AppContext.BaseDirectory, "W
     {
       // Whole numbers are stored over 1; 72.5 becomes 72500/1000.
       uint denominator = Math.Round(density) == density ? 1u : 1000u;
-      writer.Write((uint)Math.Round(Math.Min((double)uint.MaxValue, density * denominator)));
+      writer.Write((uint)Math.Round(Math.Min(uint.MaxValue, density * denominator)));
       writer.Write(denominator);
     }
     return stream.ToArray();
