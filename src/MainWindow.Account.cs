@@ -37,7 +37,7 @@ public partial class MainWindow
     /// With no argument the current account is saved; if both the argument and the current account
     /// are null, nothing is written and any earlier session file stays.
     /// </summary>
-    void Cache(Account? value = null)
+    void SaveSession(Account? value = null)
     {
         // Persist the newest account together with the cookies.
         if ((value ?? account) is { } cachedAccount)
@@ -126,7 +126,7 @@ public partial class MainWindow
                     // error, so it is reported separately.
                     try
                     {
-                        Cache(refreshedAccount);
+                        SaveSession(refreshedAccount);
                     }
                     catch (Exception ex)
                     {
@@ -215,7 +215,7 @@ public partial class MainWindow
         accountRefreshAction = Link("刷新账户", () => _ = Sync());
         accountRefreshAction.IsEnabled = !syncing;
         links.Children.Add(accountRefreshAction);
-        links.Children.Add(Link("修改密码", Password));
+        links.Children.Add(Link("修改密码", ChangePassword));
         links.Children.Add(Link("退出登录", () => _ = Logout()));
         var deleteAccount = Link("删除账户", DeleteAccount);
         deleteAccount.SetResourceReference(Control.ForegroundProperty, "Danger");
@@ -310,7 +310,7 @@ public partial class MainWindow
                 // TransferReady runs after the remote merge, so guest items are added to a library
                 // that already holds the server history.
                 ownedLibrary.TransferReady(guest);
-                Cache(result.Account);
+                SaveSession(result.Account);
                 library = ownedLibrary;
                 account = result.Account;
                 // A fresh remote set keeps IDs from a previous account from leaking into this one.

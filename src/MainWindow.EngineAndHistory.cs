@@ -31,7 +31,7 @@ partial class MainWindow
         // engine unsupported. Otherwise the reason is shown as an error.
         if (Local && !engine.SupportChecking && !engine.Supported)
         {
-            if (MessageBox.Show(this, L.T("切换到在线模式？在线放大会使用账户处理次数。", []), L.T(reason, []), MessageBoxButton.OKCancel, MessageBoxImage.Information) == MessageBoxResult.OK)
+            if (MessageBox.Show(this, L.T("切换到在线模式？在线放大会使用账户处理次数。"), L.T(reason), MessageBoxButton.OKCancel, MessageBoxImage.Information) == MessageBoxResult.OK)
             {
                 library.Preferences.Mode = "online";
                 Persist(scope);
@@ -64,7 +64,7 @@ partial class MainWindow
 
     UIElement EngineSettingsRow()
     {
-        var grid = new DockPanel { Margin = new Thickness(19, 12, 19, 12) };
+        var row = new DockPanel { Margin = new Thickness(19, 12, 19, 12) };
         engineSettingsAction = Button("下载", () =>
         {
             // The same button starts the download or, while one runs, cancels it.
@@ -76,7 +76,7 @@ partial class MainWindow
         engineSettingsAction.Margin = new Thickness(16, 0, 0, 0);
         AutomationProperties.SetAutomationId(engineSettingsAction, "settings.engine.download");
         DockPanel.SetDock(engineSettingsAction, Dock.Right);
-        grid.Children.Add(engineSettingsAction);
+        row.Children.Add(engineSettingsAction);
         var stack = new StackPanel();
         stack.Children.Add(Text("本机引擎", 13, true));
         engineSettingsStatus = Text("", 13);
@@ -90,14 +90,14 @@ partial class MainWindow
             Margin = new(0, 6, 16, 0)
         };
         stack.Children.Add(engineSettingsProgress);
-        grid.Children.Add(stack);
+        row.Children.Add(stack);
         UpdateEngineProgress();
-        return grid;
+        return row;
     }
 
     UIElement EngineUnsupportedRow()
     {
-        var grid = new DockPanel { Margin = new Thickness(19, 12, 19, 12) };
+        var row = new DockPanel { Margin = new Thickness(19, 12, 19, 12) };
         var retry = Button("重试", () => _ = CheckOfflineSupport(true));
         // Retry is disabled while a check runs. The row reflects the state at the time it was
         // built.
@@ -106,14 +106,14 @@ partial class MainWindow
         retry.Margin = new(16, 0, 0, 0);
         retry.MinHeight = retry.Height = 32;
         DockPanel.SetDock(retry, Dock.Right);
-        grid.Children.Add(retry);
+        row.Children.Add(retry);
         var stack = new StackPanel();
         stack.Children.Add(Text("本机引擎", 13, true));
         var detail = Text(engine.SupportChecking ? "正在检测离线放大支持…" : "本机配置不支持离线放大", 13);
         detail.SetResourceReference(TextBlock.ForegroundProperty, "MutedText");
         stack.Children.Add(detail);
-        grid.Children.Add(stack);
-        return grid;
+        row.Children.Add(stack);
+        return row;
     }
 
     static string EngineErrorText(EngineInstallPhase phase, string message)

@@ -101,7 +101,7 @@ public partial class MainWindow : Window {
                         TaskError(task, "放大完成，保存失败：" + ex.Message, owner);
                     }
                     // Refresh the list at most once, and only if some save changed Saved or Error.
-                    changed |= before.Item1 != task.Saved || before.Item2 != task.Error;
+                    changed |= before.Saved != task.Saved || before.Error != task.Error;
                 }
                 if (changed) {
                     RefreshTasks();

@@ -11,7 +11,7 @@ namespace Brivizo;
 
 public partial class MainWindow
 {
-    void Password()
+    void ChangePassword()
     {
         PrepareModal(520);
         var first = new PasswordBox();
@@ -35,7 +35,7 @@ public partial class MainWindow
             try
             {
                 await api.Password(password);
-                Cache(null);
+                SaveSession(null);
                 CloseOverlay();
                 ShowToast("密码已修改", NoticeKind.Success);
             }

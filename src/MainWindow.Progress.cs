@@ -20,20 +20,20 @@ public partial class MainWindow : Window
     void ObserveCloudProgress(string id, TaskState state)
     {
         if (state is TaskState.Waiting or TaskState.Processing)
-                cloudTaskProgress[id] = Math.Min(MaxEstimatedProgress, cloudTaskProgress.GetValueOrDefault(id, 5) + 1);
+                cloudTaskProgress[id] = Math.Min(MaxEstimatedProgress, cloudTaskProgress.GetValueOrDefault(id, InitialTaskProgress) + 1);
         else cloudTaskProgress.Remove(id);
     }
     int? TaskPercent(ImageTask task, bool includeComplete)
     {
         if (task.State == TaskState.Complete && includeComplete) return 100;
-        if (!task.Local && task.ServerId is not null && task.State is TaskState.Waiting or TaskState.Processing) return cloudTaskProgress.GetValueOrDefault(task.Id, 5);
+        if (!task.Local && task.ServerId is not null && task.State is TaskState.Waiting or TaskState.Processing) return cloudTaskProgress.GetValueOrDefault(task.Id, InitialTaskProgress);
         if (task.Local && task.State == TaskState.Processing && localRuns.TryGetValue(task.Id, out var run))
         {
             // Tick counts are in milliseconds. The estimate 5 + 92·s/(s+45) rises toward 97 and
             // never reaches it, which keeps 100 for Complete: 0 s gives 5, 45 s gives 51 and 135 s
             // gives 74.
-            double seconds = (Environment.TickCount64 - run.Item2) / 1000.0;
-            return 5 + (int)(92 * seconds / (seconds + 45));
+            double seconds = (Environment.TickCount64 - run.Started) / 1000.0;
+            return InitialTaskProgress + (int)(92 * seconds / (seconds + 45));
         }
         return null;
     }

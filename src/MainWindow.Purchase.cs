@@ -65,7 +65,7 @@ public partial class MainWindow : Window
         }
     }
 
-    // MARK: Prices and payments
+    // Prices and payments
 
     private string PriceCachePath => Path.Combine(root, "price-catalog.json");
 
@@ -556,10 +556,10 @@ public partial class MainWindow : Window
     /// </summary>
     private void RemoveHomeTasks(List<string> ids)
     {
-        var selected = ids.ToHashSet();
+        var removing = ids.ToHashSet();
         // Prior values are captured for the rollback. Ids not in Home are ignored, and duplicate
         // ids collapse in the set.
-        var changed = library.Home.Where(t => selected.Contains(t.Id))
+        var changed = library.Home.Where(t => removing.Contains(t.Id))
             .Select(t => (task: t, wasHome: t.InHome, state: t.State, error: t.Error)).ToList();
         var cancelled = new HashSet<string>();
         foreach (var (task, _, _, _) in changed)

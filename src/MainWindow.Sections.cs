@@ -35,7 +35,7 @@ public partial class MainWindow
         }
 
         var toolbar = new DockPanel { Margin = new Thickness(0, 0, 0, 16) };
-        var commands = Button("选择图片", Choose, true, "plus");
+        var choose = Button("选择图片", Choose, true, "plus");
         // The index is cast to HomeQueueOrder, so these labels must stay in the enum's order. A
         // new choice is persisted and the page is rebuilt from the top.
         var order = Pick(["导入顺序", "像素大小 ↓", "文件大小 ↓"], (int)library.Preferences.EffectiveHomeOrder, index =>
@@ -53,11 +53,11 @@ public partial class MainWindow
             actions.Children.Add(download);
         }
 
-        var order_commands = Row(order, commands);
+        var orderAndChoose = Row(order, choose);
         // In a DockPanel the docked child must be added before the last child, which fills the
         // remaining width.
-        DockPanel.SetDock(order_commands, Dock.Right);
-        toolbar.Children.Add(order_commands);
+        DockPanel.SetDock(orderAndChoose, Dock.Right);
+        toolbar.Children.Add(orderAndChoose);
         toolbar.Children.Add(actions);
         if (importing > 0)
             HomeHeader.Children.Add(ImportProgress());

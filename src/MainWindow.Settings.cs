@@ -34,8 +34,7 @@ public partial class MainWindow : Window
                 return;
             // A null token means the gate refused. The feedback text already explains why, and the
             // controls are left enabled.
-            var operation = BeginPasswordOperation(feedback);
-            if (operation is not { } token)
+            if (BeginPasswordOperation(feedback) is not { } token)
                 return;
             send!.IsEnabled = email.IsEnabled = false;
             try
@@ -107,7 +106,7 @@ public partial class MainWindow : Window
         heading.Children.Add(Text(title, 20, true));
         return heading;
     }
-    void Password()
+    void ChangePassword()
     {
         PrepareModal(520);
         var current = new PasswordBox(); var first = new PasswordBox(); var second = new PasswordBox();
@@ -124,8 +123,7 @@ public partial class MainWindow : Window
             // before the gate is taken.
             if (oldValue.Length == 0 || newValue.Length < 8 || newValue != second.Password)
             { feedback.Text = L.T("请输入当前密码；新密码至少 8 位，两次输入需一致"); return; }
-            var operation = BeginPasswordOperation(feedback);
-            if (operation is not { } token)
+            if (BeginPasswordOperation(feedback) is not { } token)
                 return;
             // The values are captured in locals before the boxes are cleared. A failed request
             // therefore means the user must type the passwords again.
@@ -133,7 +131,7 @@ public partial class MainWindow : Window
             try
             {
                 await api.Password(newValue, oldValue, account?.Username);
-                Cache(null);
+                SaveSession(null);
                 ClosePasswordDialog(feedback);
                 ShowToast("密码已修改", NoticeKind.Success, null, "account");
             }

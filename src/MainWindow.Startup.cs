@@ -36,7 +36,7 @@ public partial class MainWindow : Window
     private readonly SessionGate sessionGate = new();
     private readonly HashSet<string> autosaving = new();
     private readonly CancellationTokenSource shutdown = new();
-    private readonly DispatcherTimer timer = new() { Interval = TimeSpan.FromSeconds(5) };
+    private readonly DispatcherTimer pollTimer = new() { Interval = TimeSpan.FromSeconds(5) };
     private readonly DispatcherTimer updateTimer = new() { Interval = TimeSpan.FromHours(24) };
     private string page = "home";
     private void FillHistory()
@@ -153,8 +153,8 @@ public partial class MainWindow : Window
         try { TaskSettings.Migrate(root, new TaskSettings(library.Preferences.Last, library.DefaultOutputSettings)); } catch { }
         ApplyWindowSize();
         Overlay.IsVisibleChanged += (_, args) => { if (args.NewValue is true) UIInteraction.FadeIn(Overlay, 0); };
-        timer.Tick += async (_, _) => await Poll();
-        timer.Start();
+        pollTimer.Tick += async (_, _) => await Poll();
+        pollTimer.Start();
         // Each daily update check is pushed back by a random 0 to 7200 extra seconds, re-rolled on
         // every tick, so the timer never settles into a fixed phase. For example, a roll of 3600
         // gives a 25-hour interval.
@@ -401,7 +401,7 @@ public partial class MainWindow : Window
         ClosePurchase();
         receiptWindow?.Close();
         // Cancelling shutdown stops pending launch delays and update checks before the final save.
-        shutdown.Cancel(); timer.Stop(); updateTimer.Stop(); toastTimer.Stop(); SaveWindowSize(); Persist();
+        shutdown.Cancel(); pollTimer.Stop(); updateTimer.Stop(); toastTimer.Stop(); SaveWindowSize(); Persist();
     }
     private readonly DispatcherTimer toastTimer = new() { Interval = TimeSpan.FromMilliseconds(800) };
     private string purchaseTitle = "";

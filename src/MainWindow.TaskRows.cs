@@ -158,7 +158,7 @@ public partial class MainWindow
         var actions = new WrapPanel { VerticalAlignment = VerticalAlignment.Center };
         // Home rows gather their actions below the text; history rows give each action its own
         // column. A brush key colours the action.
-        void AddToggle(Button button, string? brushKey, int column)
+        void AddAction(Button button, string? brushKey, int column)
         {
             if (brushKey != null)
                 button.SetResourceReference(ForegroundProperty, brushKey);
@@ -184,7 +184,7 @@ public partial class MainWindow
             _ => null
         };
         if (!history && primary != null)
-            AddToggle(primary, task.State == TaskState.Ready || task.State == TaskState.Complete ? "TaskAction" : null, 0);
+            AddAction(primary, task.State == TaskState.Ready || task.State == TaskState.Complete ? "TaskAction" : null, 0);
         // Finished home tasks get an icon-only delete; every other row gets a labelled one.
         var remove = !history && task.State == TaskState.Complete
             ? IconButton("删除", "trash", () => RemoveHomeTask(task))
@@ -194,22 +194,22 @@ public partial class MainWindow
         if (history)
             remove.IsEnabled = !deletingHistory;
         if (history)
-            AddToggle(remove, "TaskRemove", 3);
+            AddAction(remove, "TaskRemove", 3);
         if (history && primary != null)
-            AddToggle(primary, task.State == TaskState.Complete ? "TaskAction" : null, 4);
+            AddAction(primary, task.State == TaskState.Complete ? "TaskAction" : null, 4);
         if (task.State == TaskState.Complete && task.Saved != null)
-            AddToggle(IconButton("显示已保存文件", "folder", () => Reveal(task)), null, 5);
+            AddAction(IconButton("显示已保存文件", "folder", () => Reveal(task)), null, 5);
         // On home rows the actions sit below the text, not in their own columns.
         if (!history)
         {
-            AddToggle(remove, task.State == TaskState.Complete ? null : "TaskRemove", 0);
+            AddAction(remove, task.State == TaskState.Complete ? null : "TaskRemove", 0);
             content.Children.Add(actions);
         }
         var card = new Border
         {
             Child = grid,
             Padding = new(12),
-            Margin = new(0, 0, 0, history ? 8 : HistoryBatchSize),
+            Margin = new(0, 0, 0, history ? 8 : 12),
             CornerRadius = new(11),
             BorderThickness = new(1)
         };
@@ -393,8 +393,7 @@ public partial class MainWindow
         for (int index = 0; index < values.Length; index++)
         {
             var option = (RadioButton)scale.Children[index];
-            int value = values[index];
-            option.IsEnabled = CanChooseScale(value);
+            option.IsEnabled = CanChooseScale(values[index]);
         }
         ModalBody.Children.Add(scale);
         ModalBody.Children.Add(caption);

@@ -135,7 +135,7 @@ public partial class MainWindow
                 if (accepted.Count == 0)
                     return;
             }
-            List<(ImageTask, Parameters, OutputSettings, bool, TaskState, DateTimeOffset, string)> previous
+            List<(ImageTask Task, Parameters Parameters, OutputSettings Output, bool Local, TaskState State, DateTimeOffset Created, string Error)> previous
                 = accepted.Select(t => (t, t.Parameters, t.Output, t.Local, t.State, t.Created, t.Error)).ToList();
             Parameters stored = library.Preferences.Last;
             OutputSettings storedOutput = library.Preferences.LastOutput;
@@ -166,12 +166,12 @@ public partial class MainWindow
             {
                 foreach (var old in previous)
                 {
-                    old.Item1.Parameters = old.Item2;
-                    old.Item1.Output = old.Item3;
-                    old.Item1.Local = old.Item4;
-                    old.Item1.State = old.Item5;
-                    old.Item1.Created = old.Item6;
-                    old.Item1.Error = old.Item7;
+                    old.Task.Parameters = old.Parameters;
+                    old.Task.Output = old.Output;
+                    old.Task.Local = old.Local;
+                    old.Task.State = old.State;
+                    old.Task.Created = old.Created;
+                    old.Task.Error = old.Error;
                 }
                 foreach (ImageTask old in inherited)
                     old.Output = null;
@@ -541,8 +541,7 @@ public partial class MainWindow
                 else
                     collision = FileCollisionPolicy.KeepBoth;
             }
-            string committed = ImageFiles.CommitResult(staged, proposed, collision);
-            task.Saved = committed;
+            task.Saved = ImageFiles.CommitResult(staged, proposed, collision);
             task.Error = null;
             owner.Save();
             RefreshFooter();

@@ -73,7 +73,7 @@ public partial class MainWindow : Window {
     string purchaseError;
     string qrLoadError;
     PaymentMethod purchaseMethod;
-    (string PriceId, PaymentMethod Method)? purchaseIntent;
+    (string Goods, PaymentMethod Method)? purchaseIntent;
     CancellationTokenSource expiration;
     CancellationTokenSource purchaseWork;
     bool sidebarCollapsed;
@@ -87,7 +87,7 @@ public partial class MainWindow : Window {
     /// records.
     /// </summary>
     IEnumerable<ImageTask> OnlineHistory => account is null ? [] : remoteHistory.Records(library);
-    void Cache(Account value = null) {
+    void SaveSession(Account value = null) {
         // While the session is expiring nothing is written, so a credential just removed is not
         // saved again.
         if (sessionGate.Expiring) return;
@@ -193,7 +193,7 @@ public partial class MainWindow : Window {
                     else if (page == "home") homeRowsPending = true;
                     // A failure to save credentials does not fail the sync; it gets its own notice
                     // and clears it on the next successful save.
-                    try { Cache(refreshed); ClearPageNotice("account", "同步完成，但登录状态保存失败："); } catch (Exception saveError) { ShowPageError("同步完成，但登录状态保存失败：" + saveError.Message, "account"); }
+                    try { SaveSession(refreshed); ClearPageNotice("account", "同步完成，但登录状态保存失败："); } catch (Exception saveError) { ShowPageError("同步完成，但登录状态保存失败：" + saveError.Message, "account"); }
                     BuildInfo.WriteLog("sync.log", $"ok tasks={tasks.Count}");
                 } catch (Exception error) {
                     BuildInfo.WriteLog("sync.log", $"failed: {error}");
@@ -284,7 +284,7 @@ public partial class MainWindow : Window {
         accountRefreshAction = Link("刷新账户", () => _ = Sync());
         accountRefreshAction.IsEnabled = !syncing;
         links.Children.Add(accountRefreshAction);
-        links.Children.Add(Link("修改密码", Password));
+        links.Children.Add(Link("修改密码", ChangePassword));
         links.Children.Add(Link("退出登录", () => _ = Logout()));
         var delete = Link("删除账户", DeleteAccount);
         delete.SetResourceReference(Control.ForegroundProperty, "Danger");
@@ -364,7 +364,7 @@ public partial class MainWindow : Window {
                 // Credentials are saved before library and account are assigned. If saving throws,
                 // the app stays signed out and the catch clears the cookies and the stored
                 // session.
-                Cache(profile.Account);
+                SaveSession(profile.Account);
                 library = owner;
                 account = profile.Account;
                 remoteHistory = new();
@@ -382,7 +382,7 @@ public partial class MainWindow : Window {
                 purchaseIntent = null;
                 page = pending is null ? "account" : "price";
                 Render();
-                if (pending is { } request) BeginPurchase(request.PriceId, request.Method);
+                if (pending is { } request) BeginPurchase(request.Goods, request.Method);
                 await Sync();
                 await ReconcileAutosaves();
             }

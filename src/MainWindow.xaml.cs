@@ -29,13 +29,13 @@ public partial class MainWindow : Window {
         readonly SessionGate sessionGate = new();
         readonly HashSet<string> autosaving = new();
         readonly CancellationTokenSource shutdown = new();
-	    readonly System.Windows.Threading.DispatcherTimer timer = new() { Interval = TimeSpan.FromSeconds(5) };
+	    readonly System.Windows.Threading.DispatcherTimer pollTimer = new() { Interval = TimeSpan.FromSeconds(5) };
 	    readonly System.Windows.Threading.DispatcherTimer updateTimer = new() { Interval = TimeSpan.FromHours(24) };
 	    readonly Dictionary<string, (string Text, NoticeKind Kind)> notices = new();
 	    readonly System.Windows.Threading.DispatcherTimer toastTimer = new() { Interval = TimeSpan.FromMilliseconds(800) };
-	        readonly Dictionary<string, (WeakReference<Button> Button, string View)> batchDownloadButtons = new();
+	        readonly Dictionary<string, (WeakReference<Button> Button, string Caption)> batchDownloadButtons = new();
 	    string purchaseTitle = "";
-        readonly Dictionary<string, (CancellationTokenSource Cancellation, long Generation)> localRuns = new();
+        readonly Dictionary<string, (CancellationTokenSource Cancellation, long Started)> localRuns = new();
 	    readonly HashSet<string> retrying = new();
 	    readonly Dictionary<string, int> cloudTaskProgress = new();
 	    readonly List<(ImageTask Task, ProgressBar Bar, TextBlock Text)> taskProgressRows = new();
@@ -67,8 +67,8 @@ public partial class MainWindow : Window {
 		ApplyWindowSize();
 	        Overlay.IsVisibleChanged += (_, args) => { if (args.NewValue is true) UIInteraction.FadeIn(Overlay, 0); };
         PageScroll.ScrollChanged += (_, _) => QueueMoreHistory();
-	        timer.Tick += async (_, _) => { FinishExpiredSession(); await PollCloudTasks(); };
-		        timer.Start();
+	        pollTimer.Tick += async (_, _) => { FinishExpiredSession(); await PollCloudTasks(); };
+		        pollTimer.Start();
 		        taskProgressClock.Tick += (_, _) => RefreshTaskProgress();
 	        // Next(0, 7201) adds 0 to 7200 seconds, so each interval falls between 24 and 26
 	        // hours.
@@ -304,7 +304,7 @@ public partial class MainWindow : Window {
 	                != MessageBoxResult.OK) { args.Cancel = true; return; }
             // Cancelling shutdown also stops the pending launch delay and any update lookup in
             // flight.
-            ClosePurchase(); receiptWindow?.Close(); shutdown.Cancel(); timer.Stop(); taskProgressClock.Stop(); updateTimer.Stop(); toastTimer.Stop();
+            ClosePurchase(); receiptWindow?.Close(); shutdown.Cancel(); pollTimer.Stop(); taskProgressClock.Stop(); updateTimer.Stop(); toastTimer.Stop();
 	        SaveWindowSize(); Persist();
 	    }
     void DismissToast() { toastTimer.Stop(); ToastHost.Visibility = Visibility.Collapsed; }
