@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Text.Json.Serialization;
 
 namespace Brivizo;
 public sealed record EngineManifest(string Version, string File, string Sha256, long Size, string[] Mirrors)

@@ -1,10 +1,5 @@
-using System.Collections.Concurrent;
 using System.IO;
-using System.Runtime.InteropServices.WindowsRuntime;
-using System.Windows;
-using System.Windows.Media.Imaging;
 using Windows.Data.Pdf;
-using Windows.Foundation;
 using Windows.Storage;
 using Windows.Storage.Streams;
 using Windows.UI;

@@ -1,4 +1,3 @@
-using System.Collections;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;

@@ -1,21 +1,5 @@
-using ImageMagick;
-using Microsoft.Win32;
-using System.Drawing;
-using System.IO.Compression;
-using System.IO.Packaging;
-using System.IO.Pipes;
 using System.Net.Http;
-using System.Net.Http.Headers;
-using System.Text.Json;
-using System.Drawing.Imaging;
-using System.Security.Cryptography;
 using System.Windows;
-using System.Windows.Controls;
-using Windows.Graphics.Imaging;
-using Windows.Management.Deployment;
-using Windows.Storage;
-using Windows.Storage.Streams;
-using Rectangle = System.Windows.Shapes.Rectangle;
 
 namespace Brivizo;
 public partial class MainWindow : Window {

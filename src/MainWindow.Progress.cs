@@ -1,12 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Automation;
-using System.Windows.Threading;
-using Microsoft.Win32;
 
 namespace Brivizo;
 

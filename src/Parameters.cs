@@ -1,7 +1,4 @@
 using System.IO;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-using ImageMagick;
 
 namespace Brivizo;
 
