@@ -146,7 +146,7 @@ public static class Localization
     {
         var candidates = new List<string>();
         // An environment override is tried first, then locations beside the executable, then one
-        // under the working directory. The first existing file wins even if it fails to parse.
+        // under the working directory. The first existing file that parses wins; a malformed one is skipped.
         var configured = Environment.GetEnvironmentVariable("BRIVIZO_I18N_PATH");
         if (!string.IsNullOrWhiteSpace(configured)) candidates.Add(configured);
         candidates.Add(Path.Combine(AppContext.BaseDirectory, "i18n", "strings.json"));
