@@ -58,6 +58,12 @@ public partial class MainWindow
         var loader = new Image { Visibility = Visibility.Collapsed };
         box.Background = brush;
         thumbnail.Children.Add(loader);
+        // The loaded image fills the box and takes the placeholder's place.
+        void Show()
+        {
+            brush.ImageSource = loader.Source;
+            placeholder.Visibility = Visibility.Collapsed;
+        }
         // Only absolute https sources load remotely, and they get a cache key only once a server
         // id exists; any other source goes through the local loader.
         if (Uri.TryCreate(task.Source, UriKind.Absolute, out var remote) && remote.Scheme == "https")
